@@ -1,0 +1,11 @@
+using System.Web.UI.WebControls;
+
+namespace CyraTia
+{
+    /// <summary>
+    /// System.Web.UI.WebControls.DropDownList derivative.
+    /// </summary>
+    public class NoValidationDropdownList : DropDownList
+    {
+    }
+}
