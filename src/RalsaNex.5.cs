@@ -145,9 +145,9 @@ namespace CyraTia
         int anonCheckbox = -1; // -1 not available
         string attachmentTarget = "";
         /// <summary>
-        /// cookieName is static, so it is shared by all instances across requests.
+        /// cookieName belongs to this form, so each form keeps its own submitted flag under its own name.
         /// </summary>
-        public static string cookieName = "";
+        public string cookieName = "";
         string captchaImageUrl = @"/_layouts/CyraTia/AECaptcha.aspx?t=0";
         string customErrorMessage = "";
         string updateItemCaml = "";

@@ -48,7 +48,6 @@ namespace CyraTia
             get { return _LabelStyle; }
             set { _LabelStyle = value; }
         }
-        public enum Layouts { Left, Top };
         [Personalizable]
         [WebBrowsable(true)]
         [WebDisplayName("Form Label Layout")]
