@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace CyraTia.Tests
+{
+    /// <summary>The jobs of the form through the example host: show, mail, list, after submit, validation, trace.</summary>
+    [Collection("host")]
+    public class FormTests
+    {
+        readonly ExampleHost host;
+        public FormTests(ExampleHost host) { this.host = host; }
+
+        /// <summary>Fills the example page's form (Default.aspx) with a name of its own.</summary>
+        string[] Filled(Browser b, string name)
+        {
+            return new[] { "ff0", name, "ff1", "dana@example.com", "ff3", "line1", "ff4", "42.5",
+                "ff5$ff5Date", "12/24/2026", "ff5$ff5DateHours", "9 AM", "ff5$ff5DateMinutes", "30",
+                "ff6", "Software", "ff7$0", "Urgent", "ff7$2", "Follow-up", "ff8", "High", "ff9", "2",
+                "ff10", "bob@example.com", "ff15", b.CaptchaCode };
+        }
+
+        int SavedId(Browser b)
+        {
+            return int.Parse(Regex.Match(b.Message, "request (\\d+) was saved").Groups[1].Value);
+        }
+
+        [Fact]
+        public void ShowsEveryFieldTypeWithItsLabel()
+        {
+            Browser b = new Browser(host);
+            string html = b.Get("/Default.aspx");
+            Assert.Contains("<h2>Request form</h2>", html);
+            Assert.Equal(15, Regex.Matches(html, "class='aeformrow'").Count);
+            foreach (string label in new[] { "Your Name*", "E-Mail*", "Comments", "Due Date", "Category*", "Options", "Priority", "Department", "Owner", "Channel", "Attachment", "Code*" })
+                Assert.Contains("<span>" + label + "</span>", html);
+            Assert.Contains("<b>Details</b>", html);
+            Assert.Contains("<textarea", html);
+            Assert.Contains("name=\"QuickForm$ff5$ff5DateHours\"", html);
+            Assert.Contains("<option value=\"Software\">Software</option>", html);
+            Assert.Contains("type=\"checkbox\" name=\"QuickForm$ff7$2\" value=\"Follow-up\"", html);
+            Assert.Contains("type=\"radio\" name=\"QuickForm$ff8\" value=\"High\"", html);
+            Assert.Contains("<option value=\"2\">Research</option>", html);
+            Assert.Contains("name=\"QuickForm$ff11\" value=\"New\"", html);
+            Assert.Contains("<td>Web form</td>", html);
+            Assert.Contains("type=\"file\"", html);
+            Assert.Contains("enctype=\"multipart/form-data\"", html);
+            Assert.Matches("<img src=\"/_layouts/CyraTia/AECaptcha.aspx\\?t=0&amp;code=\\w{6}\"", html);
+            Assert.Contains("value=\"Submit\"", html);
+            Assert.DoesNotContain("lblMessageSent", html);
+            Assert.DoesNotContain("{url}", html);
+        }
+
+        [Fact]
+        public void SubmitMailsTheEntriesWithTheFile()
+        {
+            Browser b = new Browser(host);
+            b.Get("/Default.aspx");
+            b.PostWithFile("btnSendMessage", "ff14", new byte[] { 104, 105 }, Filled(b, "Mail Tester"));
+            string mail = host.Smtp.Find("New request from Mail Tester").Single();
+            Assert.Contains("RCPT TO:<team@example.com>", mail);
+            Assert.Contains("From: forms@example.com", mail);
+            Assert.Contains("Your Name: <strong>Mail Tester<br>", mail);
+            Assert.Contains("Category: <strong>Software<br>", mail);
+            Assert.Contains("Urgent<br/>Follow-up<br/>", mail);
+            Assert.Contains("Department: <strong>Research<br>", mail);
+            Assert.Contains("Owner: <strong>Bob Jones", mail);
+            Assert.Contains("Page: <strong>http://127.0.0.1:" + host.Port + "/Default.aspx<br>", mail);
+            Assert.Contains("filename=note.txt", mail);
+        }
+
+        [Fact]
+        public void SubmitSavesOneItemWithTypedValues()
+        {
+            Browser b = new Browser(host);
+            b.Get("/Default.aspx");
+            b.PostWithFile("btnSendMessage", "ff14", new byte[] { 104, 105 }, Filled(b, "List Tester"));
+            var item = host.Item("Requests", SavedId(b));
+            Assert.Equal("List Tester", item["Title"]);
+            Assert.Equal("42.5", item["Amount"]);
+            Assert.Equal("2026-12-24T09:30:00", item["Due"]);
+            Assert.Equal("Software", item["Category"]);
+            Assert.Equal(";#Urgent;#Follow-up;#", item["Options"]);
+            Assert.Equal("High", item["Priority"]);
+            Assert.Equal("2;#Research", item["Department"]);
+            Assert.Equal("2;#i:0#.w|contoso\\bob", item["Owner"]);
+            Assert.Equal("New", item["Status"]);
+            Assert.Equal("http://127.0.0.1:" + host.Port + "/Default.aspx", item["Page"]);
+            Assert.Equal("Web form", item["Source"]);
+            Assert.Equal("note.txt", item["attachment"]);
+        }
+
+        [Fact]
+        public void AfterSubmitShowsTheMessageWithTokensThenHidesTheForm()
+        {
+            Browser b = new Browser(host);
+            b.Get("/Default.aspx");
+            b.Post("btnSendMessage", Filled(b, "Message Tester"));
+            Assert.Matches("^Thank you Message Tester, your request \\d+ was saved.$", b.Message);
+            Assert.Equal("", b.Hidden()["QuickForm$ff0"] ?? "");
+
+            string page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "hideFormAfterSubmit", "MessageSent", "Done {Name}.");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Once");
+            Assert.Contains("Done Once.", b.Html);
+            Assert.DoesNotContain("QuickForm$ff0", b.Html);
+            b.Get(page);
+            Assert.DoesNotContain("QuickForm$ff0", b.Html);
+        }
+
+        [Fact]
+        public void SubmitRedirectsToTheRedirectPageWithValues()
+        {
+            string page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "RedirectPage", "/Default.aspx?from={Title}&item={id}");
+            Browser b = new Browser(host);
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Redirected");
+            Assert.Equal(302, (int)b.Status);
+            Assert.Matches("/Default.aspx\\?from=Redirected&item=\\d+$", b.Location);
+        }
+
+        [Fact]
+        public void InvalidEntriesShowErrorsAndNothingIsSentOrSaved()
+        {
+            Browser b = new Browser(host);
+            b.Get("/Default.aspx");
+            string[] values = Filled(b, "Invalid Tester");
+            values[1] = "";
+            b.Post("btnSendMessage", values);
+            Assert.Contains("Please enter a value!", b.Html);
+
+            b.Get("/Default.aspx");
+            values = Filled(b, "Invalid Tester");
+            values[values.Length - 1] = "WRONG1";
+            b.Post("btnSendMessage", values);
+            Assert.Contains("No match - please re-enter the characters!", b.Html);
+
+            string page = host.Page("FieldTemplate", "Name;t;Title¬When;p;Due", "TargetList", "Requests", "SendTo", "team@example.com", "SentBy", "forms@example.com",
+                "Subject", "Late {Name}", "Options", "dtcCompareId=1\ndtcCompareDate=12/31/2026", "MessageSent", "Saved {id}");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Invalid Tester", "ff1$ff1Date", "1/2/2027", "ff1$ff1DateHours", "9 AM", "ff1$ff1DateMinutes", "00");
+            Assert.Contains("Date out of range", b.Html);
+            b.Post("btnSendMessage", "ff0", "Valid Tester", "ff1$ff1Date", "12/30/2026", "ff1$ff1DateHours", "9 AM", "ff1$ff1DateMinutes", "00");
+            Assert.StartsWith("Saved ", b.Message);
+
+            Assert.Empty(host.Smtp.Find("Invalid Tester", 0));
+            Assert.Single(host.Smtp.Find("Late Valid Tester"));
+        }
+
+        [Fact]
+        public void TraceShowsTheDebugLogAndLoggingAppendsToTheLogFile()
+        {
+            string page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "RedirectPage", "/Default.aspx?traced={Title}", "Options", "logging");
+            Browser b = new Browser(host);
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Logged");
+            Assert.Contains("redirect=/Default.aspx?traced=Logged", File.ReadAllText(Path.Combine(host.Dir, "_layouts/aelog.txt")));
+
+            page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "trace");
+            b.Get(page);
+            Assert.Contains("<b>CREATECHILDCONTROLS</b>", b.Html);
+            b.Post("btnSendMessage", "ff0", "Traced");
+            Assert.Contains("<li><b>SubmitClick</b>", b.Html);
+            Assert.Contains("<li>Write List Elevated", b.Html);
+        }
+    }
+}
