@@ -332,7 +332,7 @@ namespace CyraTia
 
                    // The file is opened in append mode. Concurrent requests writing at the same
                    // time can collide on the file lock.
-                   StreamWriter log = new StreamWriter(HttpContext.Current.Server.MapPath("~\\_layouts") + "\\aelog.txt", true);
+                   StreamWriter log = new StreamWriter(HttpContext.Current.Server.MapPath("~/_layouts") + "\\aelog.txt", true);
                    log.WriteLine("AEQF " + DateTime.Now.ToString() + ":" + message);
                    log.Close();
                       };
