@@ -33,7 +33,7 @@ namespace CyraTia.Tests
             Browser b = new Browser(host);
             string html = b.Get("/Default.aspx");
             Assert.Contains("<h2>Request form</h2>", html);
-            Assert.Equal(15, Regex.Matches(html, "class='aeformrow'").Count);
+            Assert.Equal(14, Regex.Matches(html, "class='aeformrow'").Count);
             foreach (string label in new[] { "Your Name*", "E-Mail*", "Comments", "Due Date", "Category*", "Options", "Priority", "Department", "Owner", "Channel", "Attachment", "Code*" })
                 Assert.Contains("<span>" + label + "</span>", html);
             Assert.Contains("<b>Details</b>", html);
@@ -50,7 +50,7 @@ namespace CyraTia.Tests
             Assert.Matches("<img src=\"/_layouts/CyraTia/AECaptcha.aspx\\?t=0&amp;code=\\w{6}\"", html);
             Assert.Contains("value=\"Submit\"", html);
             Assert.DoesNotContain("lblMessageSent", html);
-            Assert.DoesNotContain("{url}", html);
+            Assert.DoesNotContain("<span>Page</span>", html);
         }
 
         [Fact]
@@ -99,15 +99,26 @@ namespace CyraTia.Tests
             b.Get("/Default.aspx");
             b.Post("btnSendMessage", Filled(b, "Message Tester"));
             Assert.Matches("^Thank you Message Tester, your request \\d+ was saved.$", b.Message);
-            Assert.Equal("", b.Hidden()["QuickForm$ff0"] ?? "");
+            Assert.DoesNotContain("value=\"Message Tester\"", b.Html);
 
-            string page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "hideFormAfterSubmit", "MessageSent", "Done {Name}.");
+            string page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "disableFormAfterSubmit", "MessageSent", "Done {Name}.");
             b.Get(page);
             b.Post("btnSendMessage", "ff0", "Once");
             Assert.Contains("Done Once.", b.Html);
             Assert.DoesNotContain("QuickForm$ff0", b.Html);
+
+            page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "hideFormAfterSubmit");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Hidden");
+            Assert.DoesNotContain("QuickForm$ff0", b.Html);
             b.Get(page);
             Assert.DoesNotContain("QuickForm$ff0", b.Html);
+
+            page = host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "submitOnlyOnce");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Only once");
+            b.Get(page);
+            Assert.Matches("<input type=\"submit\" name=\"QuickForm\\$btnSendMessage\"[^>]* disabled=\"disabled\"", b.Html);
         }
 
         [Fact]
