@@ -530,7 +530,7 @@ namespace CyraTia
                                                     }
                                                     try
                                                     {
-                                                        str10 = item[fieldName].ToString();
+                                                        str10 = str10.Replace("{" + fieldName + "}", item[fieldName].ToString());
                                                         if (this.trace)
                                                         {
                                                             this.DebugLog = this.DebugLog + "=" + str10;
@@ -1053,7 +1053,7 @@ namespace CyraTia
                                                         try
                                                         {
                                                             string str18 = destItem[str17].ToString();
-                                                            if ((destItem.Fields[str17].Type == SPFieldType.DateTime) && DateTime.TryParse(flag9.Text, out DateTime time))
+                                                            if ((destItem.Fields[str17].Type == SPFieldType.DateTime) && DateTime.TryParse(str18, out DateTime time))
                                                             {
                                                                 if (this.trace)
                                                                 {
@@ -1619,7 +1619,7 @@ namespace CyraTia
                                         {
                                             if (num18 > 0)
                                             {
-                                                str30 = str30 + ", ";
+                                                textValue = textValue + ", ";
                                             }
                                             PickerEntity entity4 = (PickerEntity)this.cped[num15].ResolvedEntities[num18];
                                             textValue = textValue + entity4.DisplayText;
@@ -2626,7 +2626,7 @@ namespace CyraTia
                         if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(str25))
                         {
                             StringDictionary dictionary2 = new StringDictionary();
-                            dictionary2.Add("to", this._SendToBcc);
+                            dictionary2.Add("to", host.userInfoPresent ? str22.Replace("{usermail}", host.user.Email) : str22);
                             dictionary2.Add("from", str52);
                             dictionary2.Add("subject", subject);
                             if (!flag12)

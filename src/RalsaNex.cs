@@ -352,14 +352,14 @@ namespace CyraTia
             if (days < 0)
                 return 0;
             // Moves startDate back to the Monday of its week, because DayOfWeek counts Sunday as
-            // 0. Example: a Wednesday (3) goes back 2 days, and a Sunday (0) goes forward 1 day to
-            // the next Monday.
-            iterDate = startDate.AddDays(1 - (int)startDate.DayOfWeek).Date;
-            DateTime endAdjusted = endDate.AddDays(1 - (int)endDate.DayOfWeek).Date;
+            // 0. Example: a Wednesday (3) goes back 2 days, and a Sunday (0) goes back 6 days to
+            // the Monday of its own week.
+            iterDate = startDate.AddDays(-(((int)startDate.DayOfWeek + 6) % 7)).Date;
+            DateTime endAdjusted = endDate.AddDays(-(((int)endDate.DayOfWeek + 6) % 7)).Date;
             // round out to full week for simple calculation
             weekendDays = Math.Floor(endAdjusted.Subtract(iterDate).TotalDays / 7.0) * 2;
-            // A positive result means the start falls after Friday. Saturday gives 0 and Sunday
-            // never gets here, so only partial weekend days past the Friday mark are taken off.
+            // A positive result means the start falls in the weekend (Saturday 0:00 gives 0,
+            // Sunday noon 1.5), so the weekend time before the start is taken off.
             double startAdjusted = startDate.Subtract(iterDate).TotalDays - 5;
             // remove monday or subtract saturday
             double endEdit = endDate.Subtract(endAdjusted).TotalDays - 5;

@@ -176,5 +176,55 @@ namespace CyraTia.Tests
             Assert.Contains("<li><b>SubmitClick</b>", b.Html);
             Assert.Contains("<li>Write List Elevated", b.Html);
         }
+
+        [Fact]
+        public void MailTemplateReplacesTokensAndMailsTheBccPartSeparately()
+        {
+            string page = host.Page("FieldTemplate", "Name;t;Title¬Kind;d;Category;Hardware,Software", "SendTo", "team@example.com", "SendToCc", "boss@example.com",
+                "SendToBcc", "{usermail}", "SentBy", "forms@example.com", "Subject", "Template {Name}",
+                "EmailTemplate", "Hello {Name}, kind {Kind} by {username}¦Copy for {Name}");
+            Browser b = new Browser(host);
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Tina", "ff1", "Software");
+            string main = host.Smtp.Find("Hello Tina").Single();
+            Assert.Contains("RCPT TO:<team@example.com>", main);
+            Assert.Contains("RCPT TO:<boss@example.com>", main);
+            Assert.Contains("Hello Tina, kind Software by Alice Smith", main);
+            string copy = host.Smtp.Find("Copy for Tina").Single();
+            Assert.Contains("RCPT TO:<alice@example.com>", copy);
+            Assert.Contains("Subject: Template Tina", copy);
+        }
+
+        [Fact]
+        public void MailTemplateSeparatesThePeopleOfAClientPicker()
+        {
+            string page = host.Page("FieldTemplate", "Team;i;Title", "SendTo", "team@example.com", "SentBy", "forms@example.com",
+                "Subject", "People", "EmailTemplate", "Team: {Team}.");
+            Browser b = new Browser(host);
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "alice@example.com;bob@example.com");
+            Assert.Contains("Team: Alice Smith, Bob Jones.", host.Smtp.Find("Team: ").Single());
+        }
+
+        [Fact]
+        public void ListWriteAsRegularUserFormatsAReferredDate()
+        {
+            string page = host.Page("FieldTemplate", "Name;t;Title¬Stamp;s;Page;Created {Created}", "TargetList", "Requests/uid");
+            Browser b = new Browser(host);
+            b.Get(page + "?AELSId=1");
+            b.Post("btnSendMessage", "ff0", "Printer broken");
+            Assert.Equal("Created 1/5/2026 9:05:03", host.Item("Requests", 1)["Page"]);
+        }
+
+        [Fact]
+        public void ImpersonatedListWriteReplacesOnlyTheTokenOfAStaticValue()
+        {
+            string page = host.Page("FieldTemplate", "Name;t;Title¬Ticket;s;Ticket;Ticket {Title}", "TargetList", "Requests/userid=2", "MessageSent", "Saved {id}");
+            Browser b = new Browser(host);
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Scanner");
+            int id = int.Parse(b.Message.Substring("Saved ".Length));
+            Assert.Equal("Ticket Scanner", host.Item("Requests", id)["Ticket"]);
+        }
     }
 }
