@@ -83,16 +83,22 @@ namespace CyraTia.Tests
             return name;
         }
 
-        /// <summary>A page of the test that lists the items of a list of the in-memory site, one "ID|field=value|..." a line.</summary>
+        /// <summary>The values of an item of the in-memory site, read by a page of the test; empty when there is no such item.</summary>
         public Dictionary<string, string> Item(string list, int id)
         {
             string dump = Path.Combine(Dir, "dump.aspx");
             if (!File.Exists(dump))
-                File.WriteAllText(dump, "<%@ Page Language=\"C#\" %><% var l = Microsoft.SharePoint.SPContext.Current.Web.Lists[Request[\"list\"]]; " +
-                    "var item = l.GetItemById(int.Parse(Request[\"id\"])); foreach (string f in new[] {" +
-                    "\"Title\",\"Email\",\"Comments\",\"Amount\",\"Due\",\"Category\",\"Options\",\"Priority\",\"Department\",\"Owner\",\"Status\",\"Page\",\"Source\",\"Ticket\"}) " +
-                    "{ object v = item.Fields.Contains(f) ? item[f] : null; Response.Write(f + \"=\" + (v is DateTime ? ((DateTime)v).ToString(\"s\") : v) + \"\\n\"); } " +
-                    "foreach (string a in item.Attachments) Response.Write(\"attachment=\" + a + \"\\n\"); %>");
+                File.WriteAllText(dump, @"<%@ Page Language=""C#"" %><%
+                    foreach (Microsoft.SharePoint.SPListItem item in Microsoft.SharePoint.SPContext.Current.Web.Lists[Request[""list""]].Items)
+                    {
+                        if (item.ID != int.Parse(Request[""id""])) continue;
+                        foreach (string f in new[] { ""Title"", ""Email"", ""Amount"", ""Due"", ""Category"", ""Options"", ""Priority"", ""Department"", ""Owner"", ""Status"", ""Page"", ""Source"", ""Ticket"" })
+                        {
+                            object v = item[f];
+                            Response.Write(f + ""="" + (v is DateTime ? ((DateTime)v).ToString(""s"") : v) + ""\n"");
+                        }
+                        foreach (string a in item.Attachments) Response.Write(""attachment="" + a + ""\n"");
+                    } %>");
             string text = Get("/dump.aspx?list=" + list + "&id=" + id);
             Dictionary<string, string> values = new Dictionary<string, string>();
             foreach (string line in text.Split('\n').Where(l => l.Contains("=")))
