@@ -159,14 +159,16 @@ namespace System.Web.UI.WebControls.WebParts
             }
         }
 
-        protected override void OnLoad(EventArgs e)
+        /// <summary>The tool pane: Mono's EditorPart refuses to run outside an editor zone, so the manager draws them itself.</summary>
+        protected override void Render(HtmlTextWriter writer)
         {
-            base.OnLoad(e);
             if (DisplayMode != EditDisplayMode)
                 return;
+            writer.Write("<div class='toolpane'>");
             foreach (WebPart part in FindParts(Page))
                 foreach (EditorPart editor in part.CreateEditorParts())
-                    Controls.Add(editor);
+                    editor.RenderControl(writer);
+            writer.Write("</div>");
         }
 
         static IEnumerable<WebPart> FindParts(Control parent)
