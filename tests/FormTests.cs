@@ -226,5 +226,18 @@ namespace CyraTia.Tests
             int id = int.Parse(b.Message.Substring("Saved ".Length));
             Assert.Equal("Ticket Scanner", host.Item("Requests", id)["Ticket"]);
         }
+
+        [Fact]
+        public void ImageSubmitUploadsTheFileIntoADocumentLibrary()
+        {
+            string page = host.Page("FieldTemplate", "File;u;Title¬Who;a;Owner", "TargetList", "Documents", "MessageSent", "Saved {id}", "Submit", "/_layouts/images/send.png");
+            Browser b = new Browser(host);
+            b.Get(page);
+            Assert.Contains("<input type=\"image\" name=\"QuickForm$imgButSubmit\"", b.Html);
+            b.PostWithFile(null, "ff0", new byte[] { 37, 80 }, "ff1", "carol@example.com", "imgButSubmit.x", "3", "imgButSubmit.y", "4");
+            var item = host.Item("Documents", int.Parse(b.Message.Substring("Saved ".Length)));
+            Assert.Equal("note.txt", item["attachment"]);
+            Assert.Equal("3;#i:0#.w|contoso\\carol", item["Owner"]);
+        }
     }
 }

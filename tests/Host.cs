@@ -94,7 +94,7 @@ namespace CyraTia.Tests
                         if (item.ID != int.Parse(Request[""id""])) continue;
                         foreach (string f in new[] { ""Title"", ""Email"", ""Amount"", ""Due"", ""Category"", ""Options"", ""Priority"", ""Department"", ""Owner"", ""Status"", ""Page"", ""Source"", ""Ticket"" })
                         {
-                            object v = item[f];
+                            object v = item.Fields.Contains(f) ? item[f] : null;
                             Response.Write(f + ""="" + (v is DateTime ? ((DateTime)v).ToString(""s"") : v) + ""\n"");
                         }
                         foreach (string a in item.Attachments) Response.Write(""attachment="" + a + ""\n"");
