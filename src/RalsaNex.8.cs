@@ -99,7 +99,6 @@ namespace CyraTia
 
         protected override void CreateChildControls()
         {
-            Controls.Clear();
             RalsaNexInstanceCounter++;
             webPartID = ID;
             cookieName = "AEQF" + webPartID;
@@ -147,8 +146,6 @@ namespace CyraTia
             savedMyConnField.ID = "savedMyConnField";
 
             fields = fieldTemplate.Replace("\r", "").Split(new char[] { '\n', '¬' }, StringSplitOptions.RemoveEmptyEntries);
-            if (fields.Length > labels.Length)
-                Array.Resize(ref fields, labels.Length);
             WebPartInfo info = new WebPartInfo();
             info.wpID = webPartID;
             info.Owner = this;

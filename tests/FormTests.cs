@@ -22,6 +22,15 @@ namespace CyraTia.Tests
                 "ff10", "bob@example.com", "ff15", b.CaptchaCode };
         }
 
+        /// <summary>Submits the example page's form, with a file, under a name of its own.</summary>
+        Browser SubmitDefault(string name)
+        {
+            Browser b = new Browser(host);
+            b.Get("/Default.aspx");
+            b.PostWithFile("btnSendMessage", "ff14", new byte[] { 104, 105 }, Filled(b, name));
+            return b;
+        }
+
         int SavedId(Browser b)
         {
             return int.Parse(Regex.Match(b.Message, "request (\\d+) was saved").Groups[1].Value);
@@ -56,9 +65,7 @@ namespace CyraTia.Tests
         [Fact]
         public void SubmitMailsTheEntriesWithTheFile()
         {
-            Browser b = new Browser(host);
-            b.Get("/Default.aspx");
-            b.PostWithFile("btnSendMessage", "ff14", new byte[] { 104, 105 }, Filled(b, "Mail Tester"));
+            SubmitDefault("Mail Tester");
             string mail = host.Smtp.Find("New request from Mail Tester").Single();
             Assert.Contains("RCPT TO:<team@example.com>", mail);
             Assert.Contains("From: forms@example.com", mail);
@@ -74,9 +81,7 @@ namespace CyraTia.Tests
         [Fact]
         public void SubmitSavesOneItemWithTypedValues()
         {
-            Browser b = new Browser(host);
-            b.Get("/Default.aspx");
-            b.PostWithFile("btnSendMessage", "ff14", new byte[] { 104, 105 }, Filled(b, "List Tester"));
+            Browser b = SubmitDefault("List Tester");
             var item = host.Item("Requests", SavedId(b));
             Assert.Equal("List Tester", item["Title"]);
             Assert.Equal("42.5", item["Amount"]);
