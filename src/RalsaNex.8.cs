@@ -105,10 +105,12 @@ namespace CyraTia
             captchaViewstate = "AECaptcha" + webPartID;
             locales = new string[] { "Please enter the Recipient E-Mail and the Sender E-Mail of this form!", "Please enter a value!" };
 
-            // The Edit Form dialog posts the new template behind the web part's id.
+            // The Edit Form dialog posts the new template behind the web part's id; like its link,
+            // it is for users who may customise pages.
             string target = Page.Request.Form["__EVENTTARGET"];
             string argument = Page.Request.Form["__EVENTARGUMENT"];
-            if (Page.IsPostBack && target != null && target.EndsWith("FieldTemplate") && argument != null && argument.StartsWith(webPartID))
+            if (Page.IsPostBack && target != null && target.EndsWith("FieldTemplate") && argument != null && argument.StartsWith(webPartID)
+                && SPContext.Current.Web.DoesUserHavePermissions(SPBasePermissions.AddAndCustomizePages))
             {
                 FieldTemplate = argument.Substring(webPartID.Length).Replace("\r\n", "¬").Replace("\n", "¬");
                 SetPersonalizationDirty();

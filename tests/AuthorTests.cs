@@ -69,6 +69,38 @@ namespace CyraTia.Tests
             Assert.DoesNotContain("value=\"Submit\"", b.Html);
         }
 
+        [Fact]
+        public void AUserWhoMayNotCustomiseGetsNoEditFormAndCannotSaveOne()
+        {
+            string page = host.Page("FieldTemplate", "Kept;t;Title", "EditButton", "true");
+            string config = Path.Combine(host.Dir, "web.config");
+            string original = File.ReadAllText(config);
+            File.WriteAllText(config, original.Replace("contoso\\alice", "contoso\\bob"));
+            try
+            {
+                Browser b = GetUntil(page, false);
+                Assert.DoesNotContain("Edit Form..", b.Html);
+                b.Post(null, "__EVENTTARGET", "xFieldTemplate", "__EVENTARGUMENT", "QuickFormChanged;t;Title");
+                Assert.Contains("<span>Kept</span>", b.Html);
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+            }
+            Browser next = GetUntil(page, true);
+            Assert.Contains("<span>Kept</span>", next.Html);
+            Assert.Contains("Edit Form..", next.Html);
+        }
+
+        /// <summary>Gets the page until the host has taken up the changed web.config (with or without the Edit Form link).</summary>
+        Browser GetUntil(string page, bool withEditForm)
+        {
+            Browser b = new Browser(host);
+            for (int i = 0; i < 60 && b.Get(page).Contains("Edit Form..") != withEditForm; i++)
+                System.Threading.Thread.Sleep(500);
+            return b;
+        }
+
         void SaveInstallDate(string page, string date)
         {
             string file = Path.Combine(host.Dir, "App_Data/personalization.xml");
