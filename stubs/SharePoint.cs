@@ -27,7 +27,7 @@ namespace Microsoft.SharePoint
     public enum SPListTemplateType { GenericList = 100, DocumentLibrary = 101, DiscussionBoard = 108, PictureLibrary = 109 }
 
     [Flags]
-    public enum SPBasePermissions : long { ViewListItems = 1, AddListItems = 2, EditListItems = 4, AddAndCustomizePages = 0x40000 }
+    public enum SPBasePermissions : long { AddAndCustomizePages = 0x40000 }
 
     public static class SPBuiltInFieldId
     {
@@ -96,6 +96,8 @@ namespace Microsoft.SharePoint
             foreach (XmlElement l in doc.SelectNodes("/site/lists/list"))
             {
                 SPList list = new SPList(site, l.GetAttribute("title"));
+                if (l.HasAttribute("contenttypes"))
+                    list.ContentTypeNames = new List<string>(l.GetAttribute("contenttypes").Split(','));
                 if (l.HasAttribute("template"))
                     list.BaseTemplate = (SPListTemplateType)int.Parse(l.GetAttribute("template"));
                 foreach (string builtIn in new[] { "ID:Counter", "Title:Text", "Created:DateTime", "Modified:DateTime", "Author:User", "Editor:User", "ContentType:Text" })
@@ -344,7 +346,8 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get; private set; }
         public SPViewCollection Views { get; private set; }
         public string ParentWebUrl { get { return "/"; } }
-        public SPContentTypeCollection ContentTypes { get { return new SPContentTypeCollection(); } }
+        internal List<string> ContentTypeNames = new List<string> { "Item" };
+        public SPContentTypeCollection ContentTypes { get { return new SPContentTypeCollection(ContentTypeNames); } }
 
         public SPListItemCollection Items
         {
@@ -378,7 +381,17 @@ namespace Microsoft.SharePoint
 
     public class SPContentTypeCollection
     {
-        public SPContentType this[string name] { get { return new SPContentType { Name = name }; } }
+        List<string> names;
+        internal SPContentTypeCollection(List<string> names) { this.names = names; }
+        public SPContentType this[string name]
+        {
+            get
+            {
+                string found = names.FirstOrDefault(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+                if (found == null) throw new ArgumentException("Content type '" + name + "' is not in the list.");
+                return new SPContentType { Name = found };
+            }
+        }
     }
 
     public class SPView
