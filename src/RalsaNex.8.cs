@@ -387,39 +387,29 @@ namespace CyraTia
             else
                 Controls.Add(btnSendMessage);
             if (isDialog)
-            {
-                btnCancelSubmit = new Button();
-                btnCancelSubmit.ID = "btnCancel";
-                btnCancelSubmit.Text = "Cancel";
-                btnCancelSubmit.CausesValidation = false;
-                btnCancelSubmit.Click += btnCancel_Click;
-                Controls.Add(btnCancelSubmit);
-            }
+                btnCancelSubmit = AddButton("btnCancel", "Cancel", btnCancel_Click);
             if (!string.IsNullOrEmpty(deleteButton))
-            {
-                Button btnDelete = new Button();
-                btnDelete.ID = "btnDelete";
-                btnDelete.Text = deleteButton;
-                btnDelete.CausesValidation = false;
-                btnDelete.Click += ReadUpdateID;
-                btnDelete.Click += btnDelete_Click;
-                Controls.Add(btnDelete);
-            }
+                AddButton("btnDelete", deleteButton, ReadUpdateID, btnDelete_Click);
             if (!string.IsNullOrEmpty(actionField))
-            {
-                Button btnAction = new Button();
-                btnAction.ID = "btnAction";
-                btnAction.Text = actionValue;
-                btnAction.CausesValidation = false;
-                btnAction.Click += ReadUpdateID;
-                btnAction.Click += btnAction_Click;
-                Controls.Add(btnAction);
-            }
+                AddButton("btnAction", actionValue, ReadUpdateID, btnAction_Click);
             Controls.Add(tboxUpdateID);
             Controls.Add(savedMyConnField);
             Controls.Add(new LiteralControl("</div>"));
             Controls.Add(lblMessageSent);
             Controls.Add(new LiteralControl("</div>"));
+        }
+
+        /// <summary>A button that skips validation and runs the handlers in turn.</summary>
+        Button AddButton(string id, string text, params EventHandler[] handlers)
+        {
+            Button button = new Button();
+            button.ID = id;
+            button.Text = text;
+            button.CausesValidation = false;
+            foreach (EventHandler handler in handlers)
+                button.Click += handler;
+            Controls.Add(button);
+            return button;
         }
 
         /// <summary>Delete and Action run before OnPreRender: the item id comes back in tboxUpdateID.</summary>

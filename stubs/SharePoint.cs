@@ -656,7 +656,6 @@ namespace Microsoft.SharePoint
     {
         internal Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public void Add(string leafName, byte[] data) { Files[leafName] = data; }
-        public int Count { get { return Files.Count; } }
         public IEnumerator GetEnumerator() { return Files.Keys.GetEnumerator(); }
     }
 
