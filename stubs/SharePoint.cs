@@ -36,8 +36,15 @@ namespace Microsoft.SharePoint
 
     public static class SPSecurity
     {
+        [ThreadStatic] internal static bool Elevated;
         public delegate void CodeToRunElevated();
-        public static void RunWithElevatedPrivileges(CodeToRunElevated code) { code(); }
+        public static void RunWithElevatedPrivileges(CodeToRunElevated code)
+        {
+            bool was = Elevated;
+            Elevated = true;
+            try { code(); }
+            finally { Elevated = was; }
+        }
     }
 
     /// <summary>The whole in-memory site, loaded once per application from the site file.</summary>
@@ -52,6 +59,8 @@ namespace Microsoft.SharePoint
         internal List<SPList> Lists = new List<SPList>();
         internal Hashtable Properties = new Hashtable();
         internal Dictionary<Guid, string> Terms = new Dictionary<Guid, string>();
+        internal readonly SPUser SystemAccount = new SPUser(1073741823, "SHAREPOINT\\system", "System Account", "");
+        internal SPUser SignedIn { get { return FindUser(ConfigurationManager.AppSettings["CurrentUserLogin"]); } }
 
         internal static SiteData Current
         {
@@ -152,6 +161,7 @@ namespace Microsoft.SharePoint
                 {
                     ctx = new SPContext();
                     ctx.Site = new SPSite("");
+                    ctx.Site.User = ctx.Site.Data.SignedIn;
                     ctx.Web = ctx.Site.RootWeb;
                     if (http != null)
                         http.Items[typeof(SPContext)] = ctx;
@@ -172,9 +182,14 @@ namespace Microsoft.SharePoint
     public class SPSite : IDisposable
     {
         internal SiteData Data = SiteData.Current;
-        public SPSite(string url) { }
-        public SPSite(Guid id) { }
-        public SPSite(string url, SPUserToken token) { }
+        /// <summary>Whom the site acts for: its token's user, else the system account inside RunWithElevatedPrivileges, else the signed-in user.</summary>
+        internal SPUser User;
+        public SPSite(string url) : this(url, null) { }
+        public SPSite(Guid id) : this("", null) { }
+        public SPSite(string url, SPUserToken token)
+        {
+            User = token != null ? token.User : SPSecurity.Elevated ? Data.SystemAccount : Data.SignedIn;
+        }
         public Guid ID { get { return Data.SiteId; } }
         public string Url { get { return RootWeb.Url; } }
         public SPWeb RootWeb { get { return new SPWeb(this); } }
@@ -195,8 +210,8 @@ namespace Microsoft.SharePoint
         {
             get { return HttpContext.Current == null ? "http://localhost" : HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority); }
         }
-        public SPListCollection Lists { get { return new SPListCollection(Data.Lists); } }
-        public SPUser CurrentUser { get { return Data.FindUser(ConfigurationManager.AppSettings["CurrentUserLogin"]); } }
+        public SPListCollection Lists { get { return new SPListCollection(Data.Lists, Site.User); } }
+        public SPUser CurrentUser { get { return Site.User; } }
         public SPUserCollection SiteUsers { get { return new SPUserCollection(Data.Users); } }
         public SPUserCollection AllUsers { get { return SiteUsers; } }
         public SPGroupCollection SiteGroups { get { return new SPGroupCollection(Data.Groups); } }
@@ -317,14 +332,15 @@ namespace Microsoft.SharePoint
     public class SPListCollection
     {
         List<SPList> lists;
-        internal SPListCollection(List<SPList> lists) { this.lists = lists; }
+        SPUser user;
+        internal SPListCollection(List<SPList> lists, SPUser user) { this.lists = lists; this.user = user; }
         public SPList this[string title]
         {
             get
             {
                 SPList l = lists.FirstOrDefault(x => string.Equals(x.Title, title, StringComparison.OrdinalIgnoreCase));
                 if (l == null) throw new ArgumentException("List '" + title + "' does not exist at site with URL '" + SPContext.Current.Web.Url + "'.");
-                return l;
+                return l.For(user);
             }
         }
     }
@@ -333,7 +349,15 @@ namespace Microsoft.SharePoint
     {
         internal SiteData Data;
         internal List<Dictionary<string, object>> Stored = new List<Dictionary<string, object>>();
-        internal int NextId = 1;
+        internal int[] NextId = { 1 };
+        internal SPUser User;
+        /// <summary>The list as a site that acts for user reaches it: the same items, fields and ID counter; items written through it are written as user.</summary>
+        internal SPList For(SPUser user)
+        {
+            SPList copy = (SPList)MemberwiseClone();
+            copy.User = user;
+            return copy;
+        }
         internal SPList(SiteData data, string title)
         {
             Data = data; Title = title; ID = Guid.NewGuid();
@@ -544,6 +568,7 @@ namespace Microsoft.SharePoint
         SPList list;
         Dictionary<string, object> stored;
         internal Dictionary<string, object> Values;
+        HashSet<string> written = new HashSet<string>();
 
         internal SPListItem(SPList list, int id)
         {
@@ -582,6 +607,7 @@ namespace Microsoft.SharePoint
             set
             {
                 SPField f = Fields[name];
+                written.Add(f.InternalName);
                 if (value == null || (value is string && (string)value == "" && f.Type != SPFieldType.Text && f.Type != SPFieldType.Note))
                     Values.Remove(f.InternalName);
                 else
@@ -631,9 +657,15 @@ namespace Microsoft.SharePoint
             lock (list.Data.Sync)
             {
                 Values["Modified"] = DateTime.Now;
+                if (list.User != null)
+                {
+                    string user = list.User.ID + ";#" + list.User.Name;
+                    if (stored == null && !written.Contains("Author")) Values["Author"] = user;
+                    if (!written.Contains("Editor")) Values["Editor"] = user;
+                }
                 if (stored == null)
                 {
-                    Values["ID"] = list.NextId++;
+                    Values["ID"] = list.NextId[0]++;
                     if (!Values.ContainsKey("Created")) Values["Created"] = DateTime.Now;
                     stored = new Dictionary<string, object>();
                     list.Stored.Add(stored);

@@ -229,7 +229,9 @@ namespace CyraTia.Tests
             b.Get(page);
             b.Post("btnSendMessage", "ff0", "Scanner");
             int id = int.Parse(b.Message.Substring("Saved ".Length));
-            Assert.Equal("Ticket Scanner", host.Item("Requests", id)["Ticket"]);
+            var item = host.Item("Requests", id);
+            Assert.Equal("Ticket Scanner", item["Ticket"]);
+            Assert.Equal("2;#Bob Jones", item["Author"]);
         }
 
         [Fact]
