@@ -1,6 +1,7 @@
 <%@ Page Language="C#" %>
 <%@ Register Assembly="CyraTia" Namespace="CyraTia" TagPrefix="ae" %>
 <%@ Register Assembly="CyraTia" Namespace="System.Web.UI.WebControls.WebParts" TagPrefix="wp" %>
+<%@ Register Assembly="CyraTia" Namespace="Microsoft.SharePoint.WebControls" TagPrefix="SharePoint" %>
 <script runat="server">
     // The host's part, as SharePoint's page and web part manager would do it: the display mode
     // (?DisplayMode=Edit or Design) and the providers of the Field (?field=) and Filter Values
@@ -48,6 +49,7 @@
 </head>
 <body>
     <form id="form1" runat="server">
+        <SharePoint:FormDigest runat="server" />
         <wp:WebPartManager ID="Manager" runat="server" />
         <ae:RalsaNex ID="QuickForm" runat="server"
             FieldTemplate="Your Name*;t;Title¬E-Mail*;t;Email¬[Details];x;Title¬Comments;m;Comments¬Amount;t;Amount¬Due Date;p;Due¬Category*;d;Category;Hardware,Software,Other¬Options;c;Options;Urgent,Confidential,Follow-up¬Priority;r;Priority;Low,Normal,High¬Department;l;Department;Departments,Title¬Owner;a;Owner¬Status;h;Status;New¬Page;s;Page;{url}¬Channel;z;Source;Web form¬Attachment;u;Title¬Code*;v;Title"

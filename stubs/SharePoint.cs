@@ -3,7 +3,9 @@
 // "SiteFile" names (users, groups, lists with typed fields, items, views, terms). Items keep
 // what is written, GetItems evaluates CAML, SendEmail goes through System.Net.Mail to the SMTP
 // server that the appSetting "OutboundSmtpServer" names, and the signed-in user is the one whose
-// login the appSetting "CurrentUserLogin" names (the sign-in stand-in). Called members only.
+// login the appSetting "CurrentUserLogin" names (the sign-in stand-in). The form digest is a
+// keyed hash of the signed-in user's login, under a key made anew for each loaded site.
+// Called members only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,6 +14,8 @@ using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Net.Mail;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 using System.Xml;
 
@@ -54,6 +58,7 @@ namespace Microsoft.SharePoint
         static readonly object loadLock = new object();
         internal readonly object Sync = new object();
         internal Guid SiteId = Guid.NewGuid(), WebId = Guid.NewGuid();
+        readonly byte[] digestKey = Guid.NewGuid().ToByteArray();
         internal List<SPUser> Users = new List<SPUser>();
         internal List<SPGroup> Groups = new List<SPGroup>();
         internal List<SPList> Lists = new List<SPList>();
@@ -136,6 +141,13 @@ namespace Microsoft.SharePoint
                 site.Lists.Add(list);
             }
             return site;
+        }
+
+        /// <summary>The form digest of the signed-in user: what FormDigest writes and ValidateFormDigest expects back.</summary>
+        internal string FormDigest()
+        {
+            using (HMACSHA256 mac = new HMACSHA256(digestKey))
+                return Convert.ToBase64String(mac.ComputeHash(Encoding.UTF8.GetBytes(SignedIn == null ? "" : SignedIn.LoginName)));
         }
 
         internal SPUser FindUser(string key)
@@ -787,6 +799,12 @@ namespace Microsoft.SharePoint.Utilities
             using (SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["OutboundSmtpServer"]))
                 smtp.Send(mail);
             return true;
+        }
+
+        public static bool ValidateFormDigest()
+        {
+            HttpRequest request = HttpContext.Current.Request;
+            return request.HttpMethod == "POST" && request.Form["__REQUESTDIGEST"] == SiteData.Current.FormDigest();
         }
 
         public static SPListItem CreateNewDiscussion(SPListItemCollection items, string title)

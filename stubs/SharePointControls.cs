@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's server controls (Microsoft.SharePoint.WebControls: DateTimeControl,
-// InputFormTextBox, PeopleEditor, ClientPeoplePicker; Microsoft.SharePoint.Taxonomy's tagging
+// InputFormTextBox, FormDigest, PeopleEditor, ClientPeoplePicker; Microsoft.SharePoint.Taxonomy's tagging
 // control) and for the web part page connection types (Microsoft.SharePoint.WebPartPages).
 // They are plain server controls that post back what a user enters; pickers resolve what was
 // typed against the users and groups of the in-memory site, the tagging control against its terms.
@@ -83,6 +83,15 @@ namespace Microsoft.SharePoint.WebControls
         public Hashtable EntityData { get; private set; }
     }
 
+    /// <summary>The page's form digest: the hidden __REQUESTDIGEST field that SPUtility.ValidateFormDigest checks.</summary>
+    public class FormDigest : Control
+    {
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<input type=\"hidden\" name=\"__REQUESTDIGEST\" value=\"" + SiteData.Current.FormDigest() + "\" />");
+        }
+    }
+
     /// <summary>A people picker: a text box of accounts (login, name or e-mail, ';' or ',' apart).</summary>
     public class PeopleEditor : TextBox
     {
@@ -107,7 +116,8 @@ namespace Microsoft.SharePoint.WebControls
                     {
                         entity.Key = user.LoginName;
                         entity.DisplayText = user.Name;
-                        entity.EntityData["Email"] = user.Email;
+                        if (user.Email != "")
+                            entity.EntityData["Email"] = user.Email;
                         entity.EntityData["SPUserID"] = user.ID;
                         entity.EntityData["DisplayName"] = user.Name;
                         entity.EntityData["PrincipalType"] = "User";
