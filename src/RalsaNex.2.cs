@@ -879,7 +879,7 @@ namespace CyraTia
                                                     {
                                                         myUpEmail = myUpEmail + ";";
                                                     }
-                                                    myUpEmail = myUpEmail + entityContext.selectedEntity.EntityData["Email"].ToString();
+                                                    myUpEmail = myUpEmail + Convert.ToString(entityContext.selectedEntity.EntityData["Email"]);
                                                     myUpName = entityContext.selectedEntity.DisplayText;
                                                     if (this.trace)
                                                     {
@@ -1059,7 +1059,7 @@ namespace CyraTia
                                                                 {
                                                                     this.DebugLog = this.DebugLog + " IsDate ";
                                                                 }
-                                                                str18 = string.Format("{0:M/d/yyyy h:mm:ss}", time);
+                                                                str18 = string.Format("{0:M/d/yyyy H:mm:ss}", time);
                                                             }
                                                             if (this.trace)
                                                             {
@@ -1282,14 +1282,22 @@ namespace CyraTia
             {
                 try
                 {
-                    this.sideKick = this.sideKick.Replace("[id]", HttpContext.Current.Request.QueryString["AEQFID"]);
-                    this.sideKick = this.sideKick.Replace("[sid]", HttpContext.Current.Request.QueryString["sid"]);
-                    this.sideKick = this.sideKick.Replace("[cid]", HttpContext.Current.Request.QueryString["cid"]);
+                    // split first, so that a query value with commas stays within its own part
+                    string[] strArray5 = this.sideKick.Split(new char[] { ',' });
+                    for (int part = 0; part < strArray5.Length; part++)
+                    {
+                        strArray5[part] = strArray5[part].Replace("[id]", HttpContext.Current.Request.QueryString["AEQFID"]);
+                        strArray5[part] = strArray5[part].Replace("[sid]", HttpContext.Current.Request.QueryString["sid"]);
+                        strArray5[part] = strArray5[part].Replace("[cid]", HttpContext.Current.Request.QueryString["cid"]);
+                    }
                     if (this.trace)
                     {
-                        this.DebugLog = this.DebugLog + "<li>Sidekick=" + this.sideKick;
+                        this.DebugLog = this.DebugLog + "<li>Sidekick=" + string.Join(",", strArray5);
                     }
-                    string[] strArray5 = this.sideKick.Split(new char[] { ',' });
+                    if (!SPUtility.ValidateFormDigest())
+                    {
+                        throw new SPException("The security validation for this page is invalid.");
+                    }
                     SPContext.Current.Web.AllowUnsafeUpdates = true;
                     SPList list4 = SPContext.Current.Web.Lists[strArray5[0]];
                     int itemId = int.Parse(strArray5[1]);
@@ -1331,6 +1339,7 @@ namespace CyraTia
                         item5[strArray5[2]] = strArray5[3];
                     }
                     item5.Update();
+                    SPContext.Current.Web.AllowUnsafeUpdates = false;
                 }
                 catch (Exception exception7)
                 {
@@ -1345,7 +1354,7 @@ namespace CyraTia
                 string str22 = this._SendToBcc;
                 if (this.sendTo.StartsWith("qs:"))
                 {
-                    this.sendTo = HttpContext.Current.Request.QueryString[this.sendTo.Substring(3)];
+                    this.sendTo = this.SiteUserMail(HttpContext.Current.Request.QueryString[this.sendTo.Substring(3)]);
                 }
                 if (this.eventManager)
                 {
@@ -1407,11 +1416,11 @@ namespace CyraTia
                 }
                 if (str21.StartsWith("qs:"))
                 {
-                    str21 = HttpContext.Current.Request.QueryString[str21.Substring(3)];
+                    str21 = this.SiteUserMail(HttpContext.Current.Request.QueryString[str21.Substring(3)]);
                 }
                 if (str22.StartsWith("qs:"))
                 {
-                    str22 = HttpContext.Current.Request.QueryString[str22.Substring(3)].Replace("$", "@customer.example");
+                    str22 = this.SiteUserMail((HttpContext.Current.Request.QueryString[str22.Substring(3)] ?? "").Replace("$", "@customer.example"));
                 }
                 if (this.trace)
                 {
@@ -1604,7 +1613,7 @@ namespace CyraTia
                                             }
                                             PickerEntity entity3 = (PickerEntity)this.peopleEditors[num15].ResolvedEntities[num17];
                                             textValue = textValue + entity3.DisplayText;
-                                            destinationList = entity3.EntityData["Email"].ToString();
+                                            destinationList = Convert.ToString(entity3.EntityData["Email"]);
                                         }
                                         break;
                                     }
@@ -1623,7 +1632,7 @@ namespace CyraTia
                                             }
                                             PickerEntity entity4 = (PickerEntity)this.cped[num15].ResolvedEntities[num18];
                                             textValue = textValue + entity4.DisplayText;
-                                            destinationList = entity4.EntityData["Email"].ToString();
+                                            destinationList = Convert.ToString(entity4.EntityData["Email"]);
                                         }
                                         break;
                                     }
@@ -1845,11 +1854,11 @@ namespace CyraTia
                             }
                             if (this.lookupParms != null)
                             {
-                                if (this.lookupParms.Length > 3)
+                                if (this.lookupParms.Length > 4)
                                 {
                                     emailTemplateHTML = emailTemplateHTML.Replace("{" + this.lookupParms[4] + "}", this.extraFields[0]);
                                 }
-                                if (this.lookupParms.Length > 5)
+                                if (this.lookupParms.Length > 6)
                                 {
                                     emailTemplateHTML = emailTemplateHTML.Replace("{" + this.lookupParms[6] + "}", this.extraFields[1]);
                                 }
@@ -2145,11 +2154,11 @@ namespace CyraTia
                         }
                         if (this.lookupParms != null)
                         {
-                            if (this.lookupParms.Length > 3)
+                            if (this.lookupParms.Length > 4)
                             {
                                 builder.Append(this.lookupParms[4] + ": <strong>" + this.extraFields[0] + "</strong><br>");
                             }
-                            if (this.lookupParms.Length > 5)
+                            if (this.lookupParms.Length > 6)
                             {
                                 builder.Append(this.lookupParms[6] + ": <strong>" + this.extraFields[1] + "</strong><br>");
                             }
@@ -2251,7 +2260,7 @@ namespace CyraTia
                                             input = input + ";";
                                         }
                                         PickerEntity entity7 = (PickerEntity)this.peopleEditors[num26].ResolvedEntities[num28];
-                                        input = input + entity7.EntityData["Email"].ToString();
+                                        input = input + Convert.ToString(entity7.EntityData["Email"]);
                                     }
                                 }
                                 if (this.trace)
@@ -2278,11 +2287,11 @@ namespace CyraTia
                     }
                     if (this.lookupParms != null)
                     {
-                        if (this.lookupParms.Length > 3)
+                        if (this.lookupParms.Length > 4)
                         {
                             checkField = checkField.Replace("{" + this.lookupParms[4] + "}", this.extraFields[0]);
                         }
-                        if (this.lookupParms.Length > 5)
+                        if (this.lookupParms.Length > 6)
                         {
                             checkField = checkField.Replace("{" + this.lookupParms[6] + "}", this.extraFields[1]);
                         }
@@ -2367,7 +2376,7 @@ namespace CyraTia
                                     for (int num30 = 0; num30 <= (this.peopleEditors[num29].ResolvedEntities.Count - 1); num30++)
                                     {
                                         PickerEntity entity8 = (PickerEntity)this.peopleEditors[num29].ResolvedEntities[num30];
-                                        str52 = entity8.EntityData["Email"].ToString();
+                                        str52 = Convert.ToString(entity8.EntityData["Email"]);
                                     }
                                 }
                                 break;
@@ -2879,6 +2888,22 @@ namespace CyraTia
             {
                 this.lblMessageSent.Text = this.customErrorMessage;
             }
+        }
+
+        /// <summary>
+        /// The e-mail of the site user that a recipient taken from the query string names, or empty
+        /// when it names none, so that a visitor can send the form only to users of the site.
+        /// </summary>
+        string SiteUserMail(string address)
+        {
+            foreach (SPUser user in SPContext.Current.Web.SiteUsers)
+            {
+                if (!string.IsNullOrEmpty(user.Email) && string.Equals(user.Email, address, StringComparison.OrdinalIgnoreCase))
+                {
+                    return user.Email;
+                }
+            }
+            return "";
         }
     }
 }

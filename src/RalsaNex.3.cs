@@ -7,6 +7,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Taxonomy;
 
 
@@ -94,7 +95,10 @@ namespace CyraTia
            
             
             // SharePoint rejects item updates from a GET or from a request without a valid form
-            // digest unless this is set; it stays on for the rest of this request's web object.
+            // digest unless this is set, so the digest is checked first and the flag is set only
+            // for this update.
+            if (!SPUtility.ValidateFormDigest())
+                return;
             SPContext.Current.Web.AllowUnsafeUpdates = true;
             targetList = SPContext.Current.Web.Lists[list];
             item = targetList.GetItemById(updateItemID);
@@ -102,6 +106,7 @@ namespace CyraTia
             // exists on the item.
             item[actionField] = actionValue;
             item.Update();
+            SPContext.Current.Web.AllowUnsafeUpdates = false;
 
 
             if (isDialog && !trace)

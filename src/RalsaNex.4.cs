@@ -540,6 +540,7 @@ namespace CyraTia
 		    string lname=javaScript.Substring(startind+5,endind-startind-5);
                     javaScript=javaScript.Replace("hide("+lname+")","document.getElementById('"+lname+"').style.display='none'");
 		}
+		else break;
 	      }
 	    }
 	    while(startind >= 0);
@@ -554,6 +555,7 @@ namespace CyraTia
 		    string lname=javaScript.Substring(startind+5,endind-startind-5);
                     javaScript=javaScript.Replace("show("+lname+")","document.getElementById('"+lname+"').style.display='table-row'");
 		}
+		else break;
 	      }
 	    }
 	    while(startind >= 0);

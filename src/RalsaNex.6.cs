@@ -164,7 +164,7 @@ namespace CyraTia {
 										if (string.IsNullOrEmpty(updateName)) updateName = form.columns[i];
 										if (form.updateItemCaml.Contains("{#" + updateName + "}")) {
 											//date value
-											form.updateItemCaml = form.updateItemCaml.Replace("{#" + updateName + "}", SPUtility.CreateISO8601DateTimeFromSystemDateTime(Convert.ToDateTime(sfld)));
+											form.updateItemCaml = form.updateItemCaml.Replace("{#" + updateName + "}", sfld == "" ? "" : SPUtility.CreateISO8601DateTimeFromSystemDateTime(Convert.ToDateTime(sfld)));
 										} else {
 											//string value
 											form.updateItemCaml = form.updateItemCaml.Replace("{" + updateName + "}", System.Security.SecurityElement.Escape(sfld));
@@ -189,6 +189,8 @@ namespace CyraTia {
 									if (form.updateItemID > 0) myItem = theList.GetItemById(form.updateItemID); else myItem = theList.Items.Add();
 								}
 							}
+							//no file to store in the library: no item
+							if (myItem == null) continue;
 							//*** loop thru columns and save data ***
 							for (int i = 0; i < form.fields.Length; i++) {
 								//skip special type and section field types
@@ -375,7 +377,7 @@ namespace CyraTia {
 												} else {
 													//****** source is an Active Directory account, results have nulls ******
 													if (!string.IsNullOrEmpty(uEmail)) uEmail += ";";
-													uEmail += pe.EntityData["Email"].ToString();
+													uEmail += Convert.ToString(pe.EntityData["Email"]);
 													uDisplayName = pe.DisplayText;
 													if (form.trace) {
 														form.DebugLog += "<br>- PP SPuserID=" + pe.EntityData["SPUserID"];
@@ -423,7 +425,7 @@ namespace CyraTia {
 												} else {
 													//****** source is an Active Directory account, results have nulls ******
 													if (!String.IsNullOrEmpty(uEmail)) uEmail += ";";
-													uEmail += pe.EntityData["Email"].ToString();
+													uEmail += Convert.ToString(pe.EntityData["Email"]);
 													uDisplayName = pe.DisplayText;
 													if (form.trace) {
 														form.DebugLog += "<br>- PP SPuserID=" + pe.EntityData["SPUserID"];
@@ -536,7 +538,7 @@ namespace CyraTia {
 															System.DateTime rdate;
 															if (DateTime.TryParse(fldValue, out rdate)) {
 																if (form.trace) form.DebugLog += " IsDate ";
-																fldValue = string.Format("{0:M/d/yyyy h:mm:ss}", rdate);
+																fldValue = string.Format("{0:M/d/yyyy H:mm:ss}", rdate);
 															}
 														}
 														if (form.trace) form.DebugLog += "=" + fldValue;
@@ -670,12 +672,12 @@ namespace CyraTia {
 							//*** record lookup extra fields ***
 							if (form.lookupParms != null) {
 								//*** assign to match lookup parameters (I) ***
-								if (form.lookupParms.Length > 3) {
+								if (form.lookupParms.Length > 4) {
 									if (form.trace) form.DebugLog += "<br>adding Extra1:" + form.lookupParms[4] + "=" + form.extraFields[0];
 									myItem[form.lookupParms[4]] = form.extraFields[0];
 								}
 								//*** assign to match lookup parameters (II) ***
-								if (form.lookupParms.Length > 5) {
+								if (form.lookupParms.Length > 6) {
 									if (form.trace) form.DebugLog += "<br>adding Extra2:" + form.lookupParms[6] + "=" + form.extraFields[1];
 									myItem[form.lookupParms[6]] = form.extraFields[1];
 								}

@@ -236,7 +236,7 @@ namespace CyraTia
 
             public void FillLookup() {
                 String myWEB=SPContext.Current.Site.Url;
-                using (new SPSite(myWEB)) {
+                using (SPSite lookupSite = new SPSite(myWEB)) {
                     SPWeb lookupMyWeb = null;
                     int s=listName.LastIndexOf("/");
                     if (s>=0) {
@@ -244,7 +244,8 @@ namespace CyraTia
                         if (string.IsNullOrEmpty(pp)) {pp="/";}
                         listName=listName.Substring(s+1);
                         if (Info.Owner.trace) { Info.Owner.DebugLog+= "<br>Lookup Site="+pp; }
-                        lookupMyWeb=SPContext.Current.Site.OpenWeb(pp);
+                        //opened through lookupSite, whose Dispose closes it
+                        lookupMyWeb=lookupSite.OpenWeb(pp);
                     }
                     else {
                         if (Info.Owner.trace) { Info.Owner.DebugLog+= "<br>Lookup "+Label.label+"="+listName; }

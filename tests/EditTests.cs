@@ -63,6 +63,22 @@ namespace CyraTia.Tests
             b.Get(page);
             b.Post("btnSendMessage", "ff0", "nobody@example.com", "ff1", "Nobody");
             Assert.Equal("No such request", b.Message);
+
+            page = host.Page("FieldTemplate", "Mail;t;Email¬When;p;Due;dateonly", "TargetList", "Requests", "MessageSent", "Saved {id}", "Options",
+                "updateOnSubmit\nupdateItemCaml=<And><Eq><FieldRef Name='Email'/><Value Type='Text'>{Mail}</Value></Eq><Eq><FieldRef Name='Due'/><Value Type='DateTime'>{#When}</Value></Eq></And>");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "CamlTarget@example.com");
+            Assert.Equal("Saved " + id, b.Message);
+        }
+
+        [Fact]
+        public void SideKickWritesTheQueryValueIntoTheNamedItem()
+        {
+            Browser b = new Browser(host);
+            int id = NewItem(b, "Side Kick");
+            b.Get(host.Page("FieldTemplate", "Name;t;Title", "TargetList", "Requests", "Options", "sideKick=Requests,[id],Source,[cid]") + "?AEQFID=" + id + "&cid=Smith,%20John");
+            b.Post("btnSendMessage", "ff0", "Kicked");
+            Assert.Equal("Smith, John", host.Item("Requests", id)["Source"]);
         }
 
         [Fact]

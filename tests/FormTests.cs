@@ -95,6 +95,10 @@ namespace CyraTia.Tests
             Assert.Equal("http://127.0.0.1:" + host.Port + "/Default.aspx", item["Page"]);
             Assert.Equal("Web form", item["Source"]);
             Assert.Equal("note.txt", item["attachment"]);
+
+            b.Get(host.Page("FieldTemplate", "Who;a;Owner", "TargetList", "Requests", "MessageSent", "Saved {id}"));
+            b.Post("btnSendMessage", "ff0", "Dan Brown");
+            Assert.Equal("4;#i:0#.w|contoso\\dan", host.Item("Requests", int.Parse(b.Message.Substring("Saved ".Length)))["Owner"]);
         }
 
         [Fact]
@@ -198,6 +202,14 @@ namespace CyraTia.Tests
             string copy = host.Smtp.Find("Copy for Tina").Single();
             Assert.Contains("RCPT TO:<alice@example.com>", copy);
             Assert.Contains("Subject: Template Tina", copy);
+
+            page = host.Page("FieldTemplate", "Name;t;Title", "SendTo", "qs:to", "SentBy", "forms@example.com", "Subject", "Asked {Name}");
+            b.Get(page);
+            b.Post("btnSendMessage", "ff0", "Nobody named");
+            Assert.Equal("Please enter the Recipient E-Mail and the Sender E-Mail of this form!", b.Message);
+            b.Get(page + "?to=carol@example.com");
+            b.Post("btnSendMessage", "ff0", "Carol named");
+            Assert.Contains("RCPT TO:<carol@example.com>", host.Smtp.Find("Asked Carol named").Single());
         }
 
         [Fact]
@@ -219,6 +231,10 @@ namespace CyraTia.Tests
             b.Get(page + "?AELSId=1");
             b.Post("btnSendMessage", "ff0", "Printer broken");
             Assert.Equal("Created 1/5/2026 9:05:03", host.Item("Requests", 1)["Page"]);
+
+            b.Get(host.Page("FieldTemplate", "When;p;Due¬Stamp;s;Page;Due {Due}", "TargetList", "Requests", "MessageSent", "Saved {id}"));
+            b.Post("btnSendMessage", "ff0$ff0Date", "12/24/2026", "ff0$ff0DateHours", "2 PM", "ff0$ff0DateMinutes", "30");
+            Assert.Equal("Due 12/24/2026 14:30:00", host.Item("Requests", int.Parse(b.Message.Substring("Saved ".Length)))["Page"]);
         }
 
         [Fact]
@@ -245,6 +261,10 @@ namespace CyraTia.Tests
             var item = host.Item("Documents", int.Parse(b.Message.Substring("Saved ".Length)));
             Assert.Equal("note.txt", item["attachment"]);
             Assert.Equal("3;#i:0#.w|contoso\\carol", item["Owner"]);
+
+            b.Get(page);
+            b.Post(null, "ff1", "carol@example.com", "imgButSubmit.x", "3", "imgButSubmit.y", "4");
+            Assert.Equal("Saved ", b.Message);
         }
     }
 }

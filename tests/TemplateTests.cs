@@ -43,6 +43,9 @@ namespace CyraTia.Tests
             b.Get(host.Page("FieldTemplate", "Name;t;Title", "Options", "noSuchOption=1\nLicensed=4"));
             Assert.Contains("Unknown option: noSuchOption<br>Unknown option: Licensed", b.Html);
             Assert.DoesNotContain("QuickForm$ff0", b.Html);
+
+            b.Get(host.Page("FieldTemplate", "Name;t;Title", "Options", "javaScript=hide(Name"));
+            Assert.Contains("hide(Name", b.Html);
         }
 
         [Fact]
@@ -74,6 +77,10 @@ namespace CyraTia.Tests
             var item = host.Item("Requests", int.Parse(b.Message.Substring("Saved ".Length)));
             Assert.Equal("Finance|7d6e4b1a-3c2f-4a51-9e0b-2f6c1d8a9b01", item["Email"]);
             Assert.Equal("alice@example.com", item["Page"]);
+
+            b.Get(host.Page("FieldTemplate", "Dept;t;Title", "TargetList", "Requests", "MessageSent", "Saved {id}", "Options", "lookupParms=/,Departments,Title,Manager"));
+            b.Post("btnSendMessage", "ff0", "Sales");
+            Assert.Matches("^Saved \\d+$", b.Message);
         }
 
         [Fact]
