@@ -695,6 +695,8 @@ namespace CyraTia
                                                         {
                                                             this.DebugLog = this.DebugLog + "<li>AEComments List Insert Error: " + exception.Message;
                                                         }
+                                                        this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>AEComments List Insert Error: " + exception.Message;
+                                                        host.OK = false;
                                                         continue;
                                                     }
                                                 }
@@ -1022,7 +1024,7 @@ namespace CyraTia
                                                         if (flag9.Text.Contains("{custom:"))
                                                         {
                                                             int customIndex = flag9.Text.IndexOf("{custom:");
-                                                            string propertyName = flag9.Text.Substring(customIndex + 8).Replace("}", "");
+                                                            string propertyName = flag9.Text.Substring(customIndex + 8).Split('}')[0];
                                                             if (this.trace)
                                                             {
                                                                 this.DebugLog = this.DebugLog + "<br>Preset Custom Property:" + propertyName;
@@ -1546,7 +1548,7 @@ namespace CyraTia
                                                 }
                                                 num16++;
                                             }
-                                            else if (str28 != "")
+                                            else if (str28 != "" && num16 == 0)
                                             {
                                                 textValue = str28;
                                             }
@@ -2398,9 +2400,9 @@ namespace CyraTia
                                 {
                                     this.DebugLog = this.DebugLog + "<br>SMTP Server:" + outboundMail;
                                 }
-                                var smtp = new SmtpClient(outboundMail);
+                                using var smtp = new SmtpClient(outboundMail);
                                 smtp.UseDefaultCredentials = true;
-                                MailMessage mail = new MailMessage();
+                                using MailMessage mail = new MailMessage();
                                 string str53 = "";
                                 if (str52.Contains(":"))
                                 {
@@ -2521,7 +2523,7 @@ namespace CyraTia
                                 smtp.Send(mail);
                                 if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(str25))
                                 {
-                                    MailMessage message3 = new MailMessage();
+                                    using MailMessage message3 = new MailMessage();
                                     if (!string.IsNullOrEmpty(str53))
                                     {
                                         message3.From = new MailAddress(str52, str53);

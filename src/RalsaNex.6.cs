@@ -104,7 +104,7 @@ namespace CyraTia {
 										string fileName = System.IO.Path.GetFileName(form.fileUpload[lInt].PostedFile.FileName);
 										if (form.trace) form.DebugLog += "<br>-adding file:" + fileName;
 										HttpContext.Current.Items["FormDigestValidated"] = true;
-										SPFolder destFolder = oSiteCollection.OpenWeb().GetFolder(listPath);
+										SPFolder destFolder = oWebsite.GetFolder(listPath);
 										fil = destFolder.Files.Add(fileName, fileBytes, true);
 										myItem = fil.Item;
 									} catch (Exception eb) {
@@ -516,7 +516,7 @@ namespace CyraTia {
 													//custom field
 													if (tempValue.Contains("{custom:")) {
 														int p1 = tempValue.IndexOf("{custom:");
-														string ci = tempValue.Substring(p1 + 8).Replace("}", "");
+														string ci = tempValue.Substring(p1 + 8).Split('}')[0];
 														if (form.trace) form.DebugLog += "<br>Preset Custom Property:" + ci;
 														tempValue = tempValue.Replace("{custom:" + ci + "}", (string)userItem[ci]);
 														if (form.trace) form.DebugLog += "=" + (string)userItem[ci];

@@ -321,6 +321,8 @@ namespace CyraTia
             }
         }
 
+        static readonly object logLock = new object();
+
         void LogEvent(string message)
         {
                   if (this.logging)
@@ -330,11 +332,14 @@ namespace CyraTia
                       // inside the delegate, so this has to run on a request thread.
                       SPSecurity.CodeToRunElevated elevatedCode = delegate() {
 
-                   // The file is opened in append mode. Concurrent requests writing at the same
-                   // time can collide on the file lock.
-                   StreamWriter log = new StreamWriter(HttpContext.Current.Server.MapPath("~/_layouts") + "\\aelog.txt", true);
+                   // The file is opened in append mode, one request at a time, so that concurrent
+                   // requests do not collide on the file lock.
+                   lock (logLock)
+                   using (StreamWriter log = new StreamWriter(HttpContext.Current.Server.MapPath("~/_layouts") + "\\aelog.txt", true))
+                   {
                    log.WriteLine("AEQF " + DateTime.Now.ToString() + ":" + message);
                    log.Close();
+                   }
                       };
                   SPSecurity.RunWithElevatedPrivileges(elevatedCode);
                   }
@@ -432,9 +437,9 @@ namespace CyraTia
                 isValid = (dte <= dtcMax);
             }
             string qDate = Page.Request.QueryString["date"];
-            if (isValid && !String.IsNullOrEmpty(qDate))
+            DateTime qdte;
+            if (isValid && DateTime.TryParse(qDate, out qdte))
             {
-                DateTime qdte = DateTime.Parse(qDate);
                 if (trace)
                     DebugLog += "<br>fromdate=" + qdte.ToString();
                 isValid = (dte > qdte);
