@@ -345,7 +345,7 @@ namespace CyraTia
                         break;
                     case "g":
                         hasReCaptchaV2 = true;
-                        serverCertCheck = new RemoteCertificateValidationCallback(AcceptAnyCertificate);
+                        serverCertCheck = new RemoteCertificateValidationCallback(AcceptValidCertificate);
                         ServicePointManager.ServerCertificateValidationCallback = serverCertCheck;
                         AddRow(i, new LiteralControl("<div class='g-recaptcha' data-sitekey='" + ftexts[i] + "'></div><script src='https://www.google.com/recaptcha/api.js' async defer></script>"), null);
                         break;

@@ -212,7 +212,7 @@ namespace CyraTia
         /// SSL policy check reported no errors, so any name mismatch or chain error rejects the
         /// connection.
         /// </summary>
-        private static bool AcceptAnyCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private static bool AcceptValidCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
@@ -238,10 +238,10 @@ namespace CyraTia
         private sealed partial class FormSettings
         {
             /// <summary>
-            /// FormSettings refers back to its FormHost through Request, which gives settings code
+            /// FormSettings refers back to its FormHost through Host, which gives settings code
             /// access to the same request context.
             /// </summary>
-            public FormHost Request;
+            public FormHost Host;
             public bool fillAuthor;
             public bool newDiscussionTopic;
             public string attachmentExtension;

@@ -19,8 +19,8 @@ namespace CyraTia {
 
 	public partial class RalsaNex : System.Web.UI.WebControls.WebParts.WebPart {
 		private sealed partial class FormSettings {
-			public void Submit2() {
-				RalsaNex form = this.Request.Form;
+			public void WriteList() {
+				RalsaNex form = this.Host.Form;
 				using (SPSite oSiteCollection = new SPSite(siteUrl)) {
 					using (SPWeb oWebsite = oSiteCollection.OpenWeb()) {
 						oWebsite.AllowUnsafeUpdates = true;
@@ -33,11 +33,11 @@ namespace CyraTia {
 						string uEmail, uDisplayName;
 						uEmail = uDisplayName = "";
 						//*** get submitting user ***
-						if (this.Request.userInfoPresent) {
+						if (this.Host.userInfoPresent) {
 							try {
 								if (form.trace) form.DebugLog += "<br>getting Author:";
-								if (anonID > 0) this.Request.user = oWebsite.SiteUsers.GetByID(anonID);
-								if (form.trace) form.DebugLog += this.Request.user.ID + "|" + this.Request.user.Name;
+								if (anonID > 0) this.Host.user = oWebsite.SiteUsers.GetByID(anonID);
+								if (form.trace) form.DebugLog += this.Host.user.ID + "|" + this.Host.user.Name;
 							} catch (Exception ea) {
 								form.DebugLog += "<br>Author Error: " + ea.Message;
 							}
@@ -97,10 +97,10 @@ namespace CyraTia {
 									}
 									try {
 										if (form.trace) form.DebugLog += "<br>-Upload size=" + form.fileUpload[lInt].PostedFile.ContentLength;
-										this.Request.fStream = form.fileUpload[lInt].PostedFile.InputStream;
-										this.Request.fStream.Seek(0, System.IO.SeekOrigin.Begin);
-										Byte[] fileBytes = new Byte[this.Request.fStream.Length];
-										this.Request.fStream.Read(fileBytes, 0, (int)this.Request.fStream.Length);
+										this.Host.fStream = form.fileUpload[lInt].PostedFile.InputStream;
+										this.Host.fStream.Seek(0, System.IO.SeekOrigin.Begin);
+										Byte[] fileBytes = new Byte[this.Host.fStream.Length];
+										this.Host.fStream.Read(fileBytes, 0, (int)this.Host.fStream.Length);
 										string fileName = System.IO.Path.GetFileName(form.fileUpload[lInt].PostedFile.FileName);
 										if (form.trace) form.DebugLog += "<br>-adding file:" + fileName;
 										HttpContext.Current.Items["FormDigestValidated"] = true;
@@ -109,7 +109,7 @@ namespace CyraTia {
 										myItem = fil.Item;
 									} catch (Exception eb) {
 										form.lblMessageSent.Text += "<br>File Upload Error: " + eb.Message + form.DebugLog;
-										this.Request.OK = false;
+										this.Host.OK = false;
 									}
 								}
 							} else {
@@ -398,7 +398,7 @@ namespace CyraTia {
 														}
 													} catch (Exception pe0) {
 														form.lblMessageSent.Text = "Form List Insert Error (People Picker): " + pe0.Message;
-														this.Request.OK = false;
+														this.Host.OK = false;
 													}
 												}
 											}
@@ -446,7 +446,7 @@ namespace CyraTia {
 														}
 													} catch (Exception pe0) {
 														form.lblMessageSent.Text = "Form List Insert Error (People Picker): " + pe0.Message;
-														this.Request.OK = false;
+														this.Host.OK = false;
 													}
 												}
 											}
@@ -470,14 +470,14 @@ namespace CyraTia {
 										tempValue = form.ftexts[i];
 										if (form.trace) form.DebugLog += "|value=" + tempValue;
 										if (!tempValue.Contains("/mailonly")) {
-											if (this.Request.userInfoPresent) {
-												tempValue = tempValue.Replace("{usermail}", this.Request.user.Email);
-												tempValue = tempValue.Replace("{username}", this.Request.user.Name);
-												tempValue = tempValue.Replace("{uid}", this.Request.user.LoginName);
-												tempValue = tempValue.Replace("{userid}", this.Request.user.ID.ToString());
+											if (this.Host.userInfoPresent) {
+												tempValue = tempValue.Replace("{usermail}", this.Host.user.Email);
+												tempValue = tempValue.Replace("{username}", this.Host.user.Name);
+												tempValue = tempValue.Replace("{uid}", this.Host.user.LoginName);
+												tempValue = tempValue.Replace("{userid}", this.Host.user.ID.ToString());
 											}
-											tempValue = tempValue.Replace("{url}", this.Request.pageAbsUrl);
-											tempValue = tempValue.Replace("{siteurl}", this.Request.pageSiteUrl);
+											tempValue = tempValue.Replace("{url}", this.Host.pageAbsUrl);
+											tempValue = tempValue.Replace("{siteurl}", this.Host.pageSiteUrl);
 											if (tempValue.Contains("{ip}")) tempValue = tempValue.Replace("{ip}", HttpContext.Current.Request.ServerVariables["Remote_Addr"].ToString());
 											if (tempValue.Contains("{host}")) tempValue = tempValue.Replace("{host}", form.remoteHost);
 											if (tempValue.Contains("{fileextension}")) tempValue = tempValue.Replace("{fileextension}", attachmentExtension);
@@ -485,7 +485,7 @@ namespace CyraTia {
 												tempValue = tempValue.Replace("{" + s + "" + "}", HttpContext.Current.Request.QueryString[s].ToString());
 											}
 											if (tempValue.Contains("{url")) {
-												string urlString = this.Request.pageAbsUrl;
+												string urlString = this.Host.pageAbsUrl;
 												int urlPos = urlString.IndexOf("://");
 												if (urlPos > 0) {
 													urlString = urlString.Substring(urlPos + 3);
@@ -495,11 +495,11 @@ namespace CyraTia {
 													tempValue = tempValue.Replace("{url" + j + "}", urlParm[j]);
 												}
 											}
-											if (tempValue.Contains("{") & this.Request.currentUserID >= 0) {
+											if (tempValue.Contains("{") & this.Host.currentUserID >= 0) {
 												//*** update from user information list ***
 												try {
 													SPList userList = SPContext.Current.Site.RootWeb.SiteUserInfoList;
-													SPListItem userItem = userList.Items.GetItemById(this.Request.currentUserID);
+													SPListItem userItem = userList.Items.GetItemById(this.Host.currentUserID);
 													if (tempValue.Contains("{firstname}")) { tempValue = tempValue.Replace("{firstname}", (string)userItem["FirstName"]); }
 													if (tempValue.Contains("{lastname}")) { tempValue = tempValue.Replace("{lastname}", (string)userItem["LastName"]); }
 													if (tempValue.Contains("{first name}")) { tempValue = tempValue.Replace("{first name}", (string)userItem["First name"]); }
@@ -624,10 +624,10 @@ namespace CyraTia {
 											}
 											try {
 												if (form.trace) form.DebugLog += "<br>Upload size=" + form.fileUpload[i].PostedFile.ContentLength;
-												this.Request.fStream = form.fileUpload[i].PostedFile.InputStream;
-												this.Request.fStream.Seek(0, System.IO.SeekOrigin.Begin);
-												Byte[] fileBytes = new Byte[this.Request.fStream.Length];
-												this.Request.fStream.Read(fileBytes, 0, (int)this.Request.fStream.Length);
+												this.Host.fStream = form.fileUpload[i].PostedFile.InputStream;
+												this.Host.fStream.Seek(0, System.IO.SeekOrigin.Begin);
+												Byte[] fileBytes = new Byte[this.Host.fStream.Length];
+												this.Host.fStream.Read(fileBytes, 0, (int)this.Host.fStream.Length);
 												if (form.numberAttachments) {
 													tempName = i + "_" + tempName;
 													if (i < 10) tempName = "0" + tempName;
@@ -645,7 +645,7 @@ namespace CyraTia {
 												}
 											} catch (Exception sf11) {
 												form.lblMessageSent.Text += "File Upload Error: " + sf11.Message + form.DebugLog;
-												this.Request.OK = false;
+												this.Host.OK = false;
 											}
 										}
 									}
@@ -660,11 +660,11 @@ namespace CyraTia {
 								}
 							}
 							//*** record who updated list ***
-							if (this.Request.userInfoPresent & fillAuthor) {
+							if (this.Host.userInfoPresent & fillAuthor) {
 								try {
 									if (form.trace) form.DebugLog += "<br>adding Author:";
-									myItem["Author"] = this.Request.user.ID + ";#" + this.Request.user.Name;
-									myItem["Editor"] = this.Request.user.ID + ";#" + this.Request.user.Name;
+									myItem["Author"] = this.Host.user.ID + ";#" + this.Host.user.Name;
+									myItem["Editor"] = this.Host.user.ID + ";#" + this.Host.user.Name;
 								} catch (Exception adde) {
 									form.DebugLog += "<br>Author Error: " + adde.Message;
 								}
@@ -683,7 +683,7 @@ namespace CyraTia {
 								}
 							}
 							myItem.Update();
-							this.Request.itemID = myItem.ID.ToString();
+							this.Host.itemID = myItem.ID.ToString();
 							//***** check for tokens in message using field internal names
 							if (form.lblMessageSent.Text.Contains("{{")) {
 								string txt = form.lblMessageSent.Text;
@@ -736,7 +736,7 @@ namespace CyraTia {
 									}
 								}
 								if (addIt) {
-									mySlave[form.slaveLookup] = this.Request.itemID;
+									mySlave[form.slaveLookup] = this.Host.itemID;
 									mySlave.Update();
 								}
 								form.slaveStartIndex += form.slaveColumns;

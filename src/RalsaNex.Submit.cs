@@ -178,7 +178,7 @@ namespace CyraTia
                 try
                 {
                     FormSettings settings = new FormSettings();
-                    settings.Request = host;
+                    settings.Host = host;
                     host.targetList = this.pTargetList;
                     settings.fillAuthor = true;
                     settings.newDiscussionTopic = false;
@@ -337,7 +337,7 @@ namespace CyraTia
                             this.DebugLog = this.DebugLog + "<li>Write List Elevated";
                         }
                         text = "general/elevated";
-                        SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(settings.Submit2));
+                        SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(settings.WriteList));
                     }
                     else if (settings.userID > 0)
                     {
@@ -656,7 +656,7 @@ namespace CyraTia
                                 }
                                 for (int l = 0; l < this.fields.Length; l++)
                                 {
-                                    CommentTextHolder flag9 = new CommentTextHolder();
+                                    CommentTextHolder fieldValue = new CommentTextHolder();
                                     string str13 = this.ftypes[l];
                                     if ((((str13 != "x") && (str13 != "b")) && (str13 != "k")) && (str13 != "z"))
                                     {
@@ -669,18 +669,18 @@ namespace CyraTia
                                                 this.DebugLog = this.DebugLog + "<br>Field=" + this.columns[l] + "|" + str13 + "|coltype=" + type;
                                             }
                                         }
-                                        flag9.Text = "";
+                                        fieldValue.Text = "";
                                         if ((str13 == "t") || (str13 == "m"))
                                         {
                                             if (!string.IsNullOrEmpty(this.tbox[l].Text))
                                             {
-                                                flag9.Text = this.tbox[l].Text;
+                                                fieldValue.Text = this.tbox[l].Text;
                                                 if (this.columns[l] == "AEComment")
                                                 {
                                                     try
                                                     {
                                                         CommentInsertContext commentContext = new CommentInsertContext();
-                                                        commentContext.Comment = flag9;
+                                                        commentContext.Comment = fieldValue;
                                                         commentContext.Status = statusHolder;
                                                         commentContext.Web = webHolder;
                                                         commentContext.Config = settings;
@@ -704,16 +704,16 @@ namespace CyraTia
                                                 {
                                                     if (settings.decimalSeparator == ",")
                                                     {
-                                                        flag9.Text = flag9.Text.Replace(",", ".");
+                                                        fieldValue.Text = fieldValue.Text.Replace(",", ".");
                                                     }
                                                 }
                                                 if (type == SPFieldType.DateTime)
                                                 {
                                                     if (this.trace)
                                                     {
-                                                        this.DebugLog = this.DebugLog + "<br>Date Field=" + flag9.Text;
+                                                        this.DebugLog = this.DebugLog + "<br>Date Field=" + fieldValue.Text;
                                                     }
-                                                    if (DateTime.TryParse(flag9.Text, out DateTime time))
+                                                    if (DateTime.TryParse(fieldValue.Text, out DateTime time))
                                                     {
                                                         if (this.trace)
                                                         {
@@ -724,7 +724,7 @@ namespace CyraTia
                                                 }
                                                 else
                                                 {
-                                                    destItem[this.columns[l]] = flag9.Text;
+                                                    destItem[this.columns[l]] = fieldValue.Text;
                                                 }
                                             }
                                         }
@@ -732,16 +732,16 @@ namespace CyraTia
                                         {
                                             if (!string.IsNullOrEmpty(this.HiddenFields[l].Value))
                                             {
-                                                flag9.Text = this.HiddenFields[l].Value;
-                                                if (flag9.Text == "{pp_email}")
+                                                fieldValue.Text = this.HiddenFields[l].Value;
+                                                if (fieldValue.Text == "{pp_email}")
                                                 {
-                                                    flag9.Text = myUpEmail;
+                                                    fieldValue.Text = myUpEmail;
                                                 }
-                                                if (flag9.Text.Contains("{pp_displayname}"))
+                                                if (fieldValue.Text.Contains("{pp_displayname}"))
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{pp_displayname}", myUpName);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{pp_displayname}", myUpName);
                                                 }
-                                                destItem[this.columns[l]] = flag9.Text;
+                                                destItem[this.columns[l]] = fieldValue.Text;
                                             }
                                         }
                                         else if (str13 == "y")
@@ -761,52 +761,52 @@ namespace CyraTia
                                                 }
                                                 if (this.cbox[l].Items[num11].Selected)
                                                 {
-                                                    if (flag9.Text.Length > 0)
+                                                    if (fieldValue.Text.Length > 0)
                                                     {
                                                         if (type == SPFieldType.Text)
                                                         {
-                                                            flag9.Text = flag9.Text + ",";
+                                                            fieldValue.Text = fieldValue.Text + ",";
                                                         }
                                                         else
                                                         {
-                                                            flag9.Text = flag9.Text + ";#";
+                                                            fieldValue.Text = fieldValue.Text + ";#";
                                                         }
                                                     }
-                                                    flag9.Text = flag9.Text + this.cbox[l].Items[num11].Value;
+                                                    fieldValue.Text = fieldValue.Text + this.cbox[l].Items[num11].Value;
                                                 }
                                             }
-                                            destItem[this.columns[l]] = flag9.Text;
+                                            destItem[this.columns[l]] = fieldValue.Text;
                                         }
                                         else if (str13 == "r")
                                         {
-                                            flag9.Text = this.radio[l].SelectedValue;
-                                            destItem[this.columns[l]] = flag9.Text;
+                                            fieldValue.Text = this.radio[l].SelectedValue;
+                                            destItem[this.columns[l]] = fieldValue.Text;
                                         }
                                         else if (str13 == "d")
                                         {
                                             if (this.lookupAlternate[l])
                                             {
-                                                flag9.Text = this.drop[l].SelectedItem.Text;
+                                                fieldValue.Text = this.drop[l].SelectedItem.Text;
                                             }
                                             else
                                             {
-                                                flag9.Text = this.drop[l].SelectedValue;
+                                                fieldValue.Text = this.drop[l].SelectedValue;
                                             }
                                             if (this.trace)
                                             {
-                                                this.DebugLog = this.DebugLog + "|value=" + flag9.Text + "|" + this.drop[l].SelectedIndex + "|" + this.drop[l].SelectedItem.Text;
+                                                this.DebugLog = this.DebugLog + "|value=" + fieldValue.Text + "|" + this.drop[l].SelectedIndex + "|" + this.drop[l].SelectedItem.Text;
                                             }
-                                            if ((type == SPFieldType.User) && (!string.IsNullOrEmpty(flag9.Text) && flag9.Text.IndexOf(";#") < 0))
+                                            if ((type == SPFieldType.User) && (!string.IsNullOrEmpty(fieldValue.Text) && fieldValue.Text.IndexOf(";#") < 0))
                                             {
-                                                SPUser user3 = webHolder.myWeb.EnsureUser(flag9.Text);
-                                                flag9.Text = user3.ID + ";#" + flag9.Text;
+                                                SPUser user3 = webHolder.myWeb.EnsureUser(fieldValue.Text);
+                                                fieldValue.Text = user3.ID + ";#" + fieldValue.Text;
                                                 if (this.trace)
                                                 {
-                                                    this.DebugLog = this.DebugLog + "|tex=" + flag9.Text;
+                                                    this.DebugLog = this.DebugLog + "|tex=" + fieldValue.Text;
                                                 }
                                             }
-                                            destItem[this.columns[l]] = flag9.Text;
-                                            statusHolder.commentStatus = flag9.Text;
+                                            destItem[this.columns[l]] = fieldValue.Text;
+                                            statusHolder.commentStatus = fieldValue.Text;
                                         }
                                         else if (str13 == "l")
                                         {
@@ -825,19 +825,19 @@ namespace CyraTia
                                             {
                                                 if (this.lookupAlternate[l])
                                                 {
-                                                    flag9.Text = this.lookup[l].SelectedValue;
+                                                    fieldValue.Text = this.lookup[l].SelectedValue;
                                                 }
                                                 else
                                                 {
-                                                    flag9.Text = this.lookup[l].SelectedItem.Text;
+                                                    fieldValue.Text = this.lookup[l].SelectedItem.Text;
                                                 }
                                                 if (type == SPFieldType.DateTime)
                                                 {
                                                     if (this.trace)
                                                     {
-                                                        this.DebugLog = this.DebugLog + "<br>Date Field=" + flag9.Text;
+                                                        this.DebugLog = this.DebugLog + "<br>Date Field=" + fieldValue.Text;
                                                     }
-                                                    if (DateTime.TryParse(flag9.Text, out DateTime time))
+                                                    if (DateTime.TryParse(fieldValue.Text, out DateTime time))
                                                     {
                                                         if (this.trace)
                                                         {
@@ -848,7 +848,7 @@ namespace CyraTia
                                                 }
                                                 else
                                                 {
-                                                    destItem[this.columns[l]] = flag9.Text;
+                                                    destItem[this.columns[l]] = fieldValue.Text;
                                                 }
                                             }
                                         }
@@ -871,7 +871,7 @@ namespace CyraTia
                                                 {
                                                     EntityContext entityContext = new EntityContext();
                                                     entityContext.EnsuredUser = userHolder;
-                                                    entityContext.CommentBody = flag9;
+                                                    entityContext.CommentBody = fieldValue;
                                                     entityContext.Status = statusHolder;
                                                     entityContext.Web = webHolder;
                                                     entityContext.Config = settings;
@@ -917,39 +917,39 @@ namespace CyraTia
                                         }
                                         else if (str13 == "s")
                                         {
-                                            flag9.Text = this.ftexts[l];
+                                            fieldValue.Text = this.ftexts[l];
                                             if (this.trace)
                                             {
-                                                this.DebugLog = this.DebugLog + "|value=" + flag9.Text;
+                                                this.DebugLog = this.DebugLog + "|value=" + fieldValue.Text;
                                             }
-                                            if (!flag9.Text.Contains("/mailonly"))
+                                            if (!fieldValue.Text.Contains("/mailonly"))
                                             {
                                                 if (host.userInfoPresent)
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{usermail}", host.user.Email);
-                                                    flag9.Text = flag9.Text.Replace("{username}", host.user.Name);
-                                                    flag9.Text = flag9.Text.Replace("{uid}", host.user.LoginName);
-                                                    flag9.Text = flag9.Text.Replace("{userid}", host.user.ID.ToString());
+                                                    fieldValue.Text = fieldValue.Text.Replace("{usermail}", host.user.Email);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{username}", host.user.Name);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{uid}", host.user.LoginName);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{userid}", host.user.ID.ToString());
                                                 }
-                                                flag9.Text = flag9.Text.Replace("{url}", host.pageAbsUrl);
-                                                flag9.Text = flag9.Text.Replace("{siteurl}", host.pageSiteUrl);
-                                                if (flag9.Text.Contains("{ip}"))
+                                                fieldValue.Text = fieldValue.Text.Replace("{url}", host.pageAbsUrl);
+                                                fieldValue.Text = fieldValue.Text.Replace("{siteurl}", host.pageSiteUrl);
+                                                if (fieldValue.Text.Contains("{ip}"))
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{ip}", HttpContext.Current.Request.ServerVariables["Remote_Addr"].ToString());
+                                                    fieldValue.Text = fieldValue.Text.Replace("{ip}", HttpContext.Current.Request.ServerVariables["Remote_Addr"].ToString());
                                                 }
-                                                if (flag9.Text.Contains("{host}"))
+                                                if (fieldValue.Text.Contains("{host}"))
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{host}", this.remoteHost);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{host}", this.remoteHost);
                                                 }
-                                                if (flag9.Text.Contains("{fileextension}"))
+                                                if (fieldValue.Text.Contains("{fileextension}"))
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{fileextension}", settings.attachmentExtension);
+                                                    fieldValue.Text = fieldValue.Text.Replace("{fileextension}", settings.attachmentExtension);
                                                 }
                                                 foreach (string str14 in HttpContext.Current.Request.QueryString)
                                                 {
-                                                    flag9.Text = flag9.Text.Replace("{" + str14 + "}", HttpContext.Current.Request.QueryString[str14].ToString());
+                                                    fieldValue.Text = fieldValue.Text.Replace("{" + str14 + "}", HttpContext.Current.Request.QueryString[str14].ToString());
                                                 }
-                                                if (flag9.Text.Contains("{url"))
+                                                if (fieldValue.Text.Contains("{url"))
                                                 {
                                                     string url = host.pageAbsUrl;
                                                     int urlIndex = url.IndexOf("://");
@@ -960,76 +960,76 @@ namespace CyraTia
                                                     string[] strArray3 = url.Split(new char[] { '/' });
                                                     for (int num13 = 0; num13 < strArray3.Length; num13++)
                                                     {
-                                                        flag9.Text = flag9.Text.Replace("{url" + num13 + "}", strArray3[num13]);
+                                                        fieldValue.Text = fieldValue.Text.Replace("{url" + num13 + "}", strArray3[num13]);
                                                     }
                                                 }
-                                                if (flag9.Text.Contains("{") && (host.currentUserID >= 0))
+                                                if (fieldValue.Text.Contains("{") && (host.currentUserID >= 0))
                                                 {
                                                     try
                                                     {
                                                         SPList list3 = SPContext.Current.Site.RootWeb.SiteUserInfoList;
                                                         SPListItem item2 = list3.Items.GetItemById(host.currentUserID);
-                                                        if (flag9.Text.Contains("{firstname}"))
+                                                        if (fieldValue.Text.Contains("{firstname}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{firstname}", (string)item2["FirstName"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{firstname}", (string)item2["FirstName"]);
                                                         }
-                                                        if (flag9.Text.Contains("{lastname}"))
+                                                        if (fieldValue.Text.Contains("{lastname}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{lastname}", (string)item2["LastName"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{lastname}", (string)item2["LastName"]);
                                                         }
-                                                        if (flag9.Text.Contains("{first name}"))
+                                                        if (fieldValue.Text.Contains("{first name}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{first name}", (string)item2["First name"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{first name}", (string)item2["First name"]);
                                                         }
-                                                        if (flag9.Text.Contains("{last name}"))
+                                                        if (fieldValue.Text.Contains("{last name}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{last name}", (string)item2["Last name"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{last name}", (string)item2["Last name"]);
                                                         }
-                                                        if (flag9.Text.Contains("{workphone}"))
+                                                        if (fieldValue.Text.Contains("{workphone}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{workphone}", (string)item2["WorkPhone"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{workphone}", (string)item2["WorkPhone"]);
                                                         }
-                                                        if (flag9.Text.Contains("{department}"))
+                                                        if (fieldValue.Text.Contains("{department}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{department}", (string)item2["Department"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{department}", (string)item2["Department"]);
                                                         }
-                                                        if (flag9.Text.Contains("{jobtitle}"))
+                                                        if (fieldValue.Text.Contains("{jobtitle}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{jobtitle}", (string)item2["SPSJobTitle"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{jobtitle}", (string)item2["SPSJobTitle"]);
                                                         }
-                                                        if (flag9.Text.Contains("{office}"))
+                                                        if (fieldValue.Text.Contains("{office}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{office}", (string)item2["Office"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{office}", (string)item2["Office"]);
                                                         }
-                                                        if (flag9.Text.Contains("{sipaddress}"))
+                                                        if (fieldValue.Text.Contains("{sipaddress}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{sipaddress}", (string)item2["SipAddress"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{sipaddress}", (string)item2["SipAddress"]);
                                                         }
-                                                        if (flag9.Text.Contains("{mobilephone}"))
+                                                        if (fieldValue.Text.Contains("{mobilephone}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{mobilephone}", (string)item2["MobilePhone"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{mobilephone}", (string)item2["MobilePhone"]);
                                                         }
-                                                        if (flag9.Text.Contains("{title}"))
+                                                        if (fieldValue.Text.Contains("{title}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{title}", (string)item2["JobTitle"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{title}", (string)item2["JobTitle"]);
                                                         }
-                                                        if (flag9.Text.Contains("{name}"))
+                                                        if (fieldValue.Text.Contains("{name}"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{name}", (string)item2["Title"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{name}", (string)item2["Title"]);
                                                         }
-                                                        if (flag9.Text.Contains("{manager"))
+                                                        if (fieldValue.Text.Contains("{manager"))
                                                         {
-                                                            flag9.Text = flag9.Text.Replace("{manager}", (string)item2["Manager"]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{manager}", (string)item2["Manager"]);
                                                         }
-                                                        if (flag9.Text.Contains("{custom:"))
+                                                        if (fieldValue.Text.Contains("{custom:"))
                                                         {
-                                                            int customIndex = flag9.Text.IndexOf("{custom:");
-                                                            string propertyName = flag9.Text.Substring(customIndex + 8).Split('}')[0];
+                                                            int customIndex = fieldValue.Text.IndexOf("{custom:");
+                                                            string propertyName = fieldValue.Text.Substring(customIndex + 8).Split('}')[0];
                                                             if (this.trace)
                                                             {
                                                                 this.DebugLog = this.DebugLog + "<br>Preset Custom Property:" + propertyName;
                                                             }
-                                                            flag9.Text = flag9.Text.Replace("{custom:" + propertyName + "}", (string)item2[propertyName]);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{custom:" + propertyName + "}", (string)item2[propertyName]);
                                                             if (this.trace)
                                                             {
                                                                 this.DebugLog = this.DebugLog + "=" + (string)item2[propertyName];
@@ -1041,13 +1041,13 @@ namespace CyraTia
                                                         this.lblMessageSent.Text = "User Information List Error: " + exception2.Message;
                                                     }
                                                 }
-                                                if (flag9.Text.Contains("{") && (flag9.Text != "{now}"))
+                                                if (fieldValue.Text.Contains("{") && (fieldValue.Text != "{now}"))
                                                 {
-                                                    int startIndex = flag9.Text.IndexOf("{");
-                                                    int num17 = flag9.Text.IndexOf("}");
+                                                    int startIndex = fieldValue.Text.IndexOf("{");
+                                                    int num17 = fieldValue.Text.IndexOf("}");
                                                     if (num17 > 0)
                                                     {
-                                                        string str17 = flag9.Text.Substring(startIndex + 1, (num17 - startIndex) - 1);
+                                                        string str17 = fieldValue.Text.Substring(startIndex + 1, (num17 - startIndex) - 1);
                                                         if (this.trace)
                                                         {
                                                             this.DebugLog = this.DebugLog + "<br>Referred static field:{" + str17 + "}";
@@ -1067,7 +1067,7 @@ namespace CyraTia
                                                             {
                                                                 this.DebugLog = this.DebugLog + "=" + str18;
                                                             }
-                                                            flag9.Text = flag9.Text.Replace("{" + str17 + "}", str18);
+                                                            fieldValue.Text = fieldValue.Text.Replace("{" + str17 + "}", str18);
                                                         }
                                                         catch (Exception exception3)
                                                         {
@@ -1078,25 +1078,25 @@ namespace CyraTia
                                                 }
                                                 if (type == SPFieldType.DateTime)
                                                 {
-                                                    if (flag9.Text == "{now}")
+                                                    if (fieldValue.Text == "{now}")
                                                     {
                                                         destItem[this.columns[l]] = DateTime.Now;
                                                     }
-                                                    else if (flag9.Text == "null")
+                                                    else if (fieldValue.Text == "null")
                                                     {
                                                         destItem[this.columns[l]] = null;
                                                         if (this.trace)
                                                         {
-                                                            this.DebugLog = this.DebugLog + "<br>Date set to null:" + flag9.Text;
+                                                            this.DebugLog = this.DebugLog + "<br>Date set to null:" + fieldValue.Text;
                                                         }
                                                     }
                                                     else
                                                     {
                                                         if (this.trace)
                                                         {
-                                                            this.DebugLog = this.DebugLog + "<br>Date Field=" + flag9.Text;
+                                                            this.DebugLog = this.DebugLog + "<br>Date Field=" + fieldValue.Text;
                                                         }
-                                                        if (DateTime.TryParse(flag9.Text, out DateTime time3))
+                                                        if (DateTime.TryParse(fieldValue.Text, out DateTime time3))
                                                         {
                                                             if (this.trace)
                                                             {
@@ -1108,18 +1108,18 @@ namespace CyraTia
                                                 }
                                                 else if (type == SPFieldType.Lookup)
                                                 {
-                                                    if (!string.IsNullOrEmpty(flag9.Text))
+                                                    if (!string.IsNullOrEmpty(fieldValue.Text))
                                                     {
-                                                        destItem[this.columns[l]] = new SPFieldLookupValue(flag9.Text);
+                                                        destItem[this.columns[l]] = new SPFieldLookupValue(fieldValue.Text);
                                                     }
                                                 }
                                                 else if (type == SPFieldType.User)
                                                 {
-                                                    if (!string.IsNullOrEmpty(flag9.Text))
+                                                    if (!string.IsNullOrEmpty(fieldValue.Text))
                                                     {
                                                         try
                                                         {
-                                                            SPUser user3 = webHolder.myWeb.EnsureUser(flag9.Text);
+                                                            SPUser user3 = webHolder.myWeb.EnsureUser(fieldValue.Text);
                                                             if (this.trace)
                                                             {
                                                                 this.DebugLog = this.DebugLog + "|User=" + user3.ID + "|" + user3.LoginName;
@@ -1128,7 +1128,7 @@ namespace CyraTia
                                                         }
                                                         catch (Exception exception4)
                                                         {
-                                                            this.DebugLog = this.DebugLog + "<br>Form List Insert Error Static User " + flag9.Text + ":" + exception4.Message;
+                                                            this.DebugLog = this.DebugLog + "<br>Form List Insert Error Static User " + fieldValue.Text + ":" + exception4.Message;
                                                             Label label7 = this.lblMessageSent;
                                                             label7.Text = label7.Text + "<br>Form List Insert Error Static User:<br>" + exception4.Message;
                                                         }
@@ -1136,7 +1136,7 @@ namespace CyraTia
                                                 }
                                                 else
                                                 {
-                                                    destItem[this.columns[l]] = flag9.Text;
+                                                    destItem[this.columns[l]] = fieldValue.Text;
                                                 }
                                             }
                                         }
@@ -2171,14 +2171,14 @@ namespace CyraTia
                     {
                         this.DebugLog = this.DebugLog + "<br>creating receiver/" + host.userInfoPresent;
                     }
-                    string checkField = this.sendTo;
-                    if (checkField.Contains(":"))
+                    string recipients = this.sendTo;
+                    if (recipients.Contains(":"))
                     {
                         try
                         {
-                            int colonIndex = checkField.IndexOf(":");
-                            string str49 = checkField.Substring(0, colonIndex);
-                            string[] strArray9 = checkField.Substring(colonIndex + 1).Split(new char[] { ';' });
+                            int colonIndex = recipients.IndexOf(":");
+                            string str49 = recipients.Substring(0, colonIndex);
+                            string[] strArray9 = recipients.Substring(colonIndex + 1).Split(new char[] { ';' });
                             int selectedIndex = -1;
                             for (int num26 = 0; num26 < this.labels.Length; num26++)
                             {
@@ -2188,10 +2188,10 @@ namespace CyraTia
                                     break;
                                 }
                             }
-                            checkField = strArray9[selectedIndex];
+                            recipients = strArray9[selectedIndex];
                             if (this.trace)
                             {
-                                this.DebugLog = this.DebugLog + "<br>Selected e-mail for " + str49 + ":" + selectedIndex + "=" + checkField;
+                                this.DebugLog = this.DebugLog + "<br>Selected e-mail for " + str49 + ":" + selectedIndex + "=" + recipients;
                             }
                         }
                         catch (Exception exception9)
@@ -2202,13 +2202,13 @@ namespace CyraTia
                     }
                     if (host.userInfoPresent)
                     {
-                        checkField = checkField.Replace("{usermail}", host.user.Email);
+                        recipients = recipients.Replace("{usermail}", host.user.Email);
                     }
-                    if ((checkField.Contains("{") || str21.Contains("{")) || (str22.Contains("{") || subject.Contains("{")))
+                    if ((recipients.Contains("{") || str21.Contains("{")) || (str22.Contains("{") || subject.Contains("{")))
                     {
                         for (int num26 = 0; num26 < this.labels.Length; num26++)
                         {
-                            if ((checkField.Contains("{" + this.labels[num26] + "}") || str21.Contains("{" + this.labels[num26] + "}")) || (str22.Contains("{" + this.labels[num26] + "}") || subject.Contains("{" + this.labels[num26] + "}")))
+                            if ((recipients.Contains("{" + this.labels[num26] + "}") || str21.Contains("{" + this.labels[num26] + "}")) || (str22.Contains("{" + this.labels[num26] + "}") || subject.Contains("{" + this.labels[num26] + "}")))
                             {
                                 string input = "";
                                 if (this.tbox[num26] != null)
@@ -2271,17 +2271,17 @@ namespace CyraTia
                                 }
                                 subject = subject.Replace("{" + this.labels[num26] + "}", input);
                                 input = input.Replace("+", ";");
-                                checkField = checkField.Replace("{" + this.labels[num26] + "}", input);
-                                if (checkField.StartsWith("¬"))
+                                recipients = recipients.Replace("{" + this.labels[num26] + "}", input);
+                                if (recipients.StartsWith("¬"))
                                 {
-                                    int num29 = checkField.IndexOf("$$");
+                                    int num29 = recipients.IndexOf("$$");
                                     if (num29 > 0)
                                     {
-                                        checkField = checkField.Substring(num29 + 2);
+                                        recipients = recipients.Substring(num29 + 2);
                                     }
                                 }
-                                checkField = checkField.Replace("!", "@");
-                                checkField = checkField.Replace("$", ".");
+                                recipients = recipients.Replace("!", "@");
+                                recipients = recipients.Replace("$", ".");
                                 str21 = str21.Replace("{" + this.labels[num26] + "}", input);
                                 str22 = str22.Replace("{" + this.labels[num26] + "}", input);
                             }
@@ -2291,39 +2291,39 @@ namespace CyraTia
                     {
                         if (this.lookupParms.Length > 4)
                         {
-                            checkField = checkField.Replace("{" + this.lookupParms[4] + "}", this.extraFields[0]);
+                            recipients = recipients.Replace("{" + this.lookupParms[4] + "}", this.extraFields[0]);
                         }
                         if (this.lookupParms.Length > 6)
                         {
-                            checkField = checkField.Replace("{" + this.lookupParms[6] + "}", this.extraFields[1]);
+                            recipients = recipients.Replace("{" + this.lookupParms[6] + "}", this.extraFields[1]);
                         }
                     }
-                    checkField = checkField.Replace("+", ";");
-                    checkField = checkField.Trim(new char[] { ';' });
-                    checkField = checkField.Replace(";;", ";");
-                    if (checkField.Contains(";#"))
+                    recipients = recipients.Replace("+", ";");
+                    recipients = recipients.Trim(new char[] { ';' });
+                    recipients = recipients.Replace(";;", ";");
+                    if (recipients.Contains(";#"))
                     {
-                        int hashIndex = checkField.IndexOf(";#");
-                        checkField = checkField.Substring(hashIndex + 2);
+                        int hashIndex = recipients.IndexOf(";#");
+                        recipients = recipients.Substring(hashIndex + 2);
                     }
                     string str51 = "";
-                    if (checkField.Contains("~subject="))
+                    if (recipients.Contains("~subject="))
                     {
                         if (this.trace)
                         {
-                            this.DebugLog = this.DebugLog + "<br>SendTo Subject=" + checkField;
+                            this.DebugLog = this.DebugLog + "<br>SendTo Subject=" + recipients;
                         }
-                        int subjectIndex = checkField.IndexOf("~subject=");
-                        str51 = checkField.Substring(subjectIndex + 9);
+                        int subjectIndex = recipients.IndexOf("~subject=");
+                        str51 = recipients.Substring(subjectIndex + 9);
                         if (this.trace)
                         {
                             this.DebugLog = this.DebugLog + "<br>Lookup Subject=" + str51;
                         }
-                        checkField = checkField.Substring(0, subjectIndex);
+                        recipients = recipients.Substring(0, subjectIndex);
                     }
                     if (this.trace)
                     {
-                        this.DebugLog = this.DebugLog + "<br>Recipient(s)=" + checkField;
+                        this.DebugLog = this.DebugLog + "<br>Recipient(s)=" + recipients;
                     }
                     subject = subject.Replace("{id}", host.itemID);
                     subject = subject.Replace("{lookup}", str51);
@@ -2419,7 +2419,7 @@ namespace CyraTia
                                 {
                                     mail.From = new MailAddress(str52);
                                 }
-                                string[] strArray10 = checkField.Replace(',', ';').Split(new char[] { ';' });
+                                string[] strArray10 = recipients.Replace(',', ';').Split(new char[] { ';' });
                                 for (int num32 = 0; num32 < strArray10.Length; num32++)
                                 {
                                     if (this.trace)
@@ -2588,7 +2588,7 @@ namespace CyraTia
                             this.DebugLog = this.DebugLog + "<br>creating message header";
                         }
                         StringDictionary dictionary = new StringDictionary();
-                        dictionary.Add("to", checkField);
+                        dictionary.Add("to", recipients);
                         if (!string.IsNullOrEmpty(str21))
                         {
                             if (host.userInfoPresent)
