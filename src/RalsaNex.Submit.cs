@@ -28,8 +28,8 @@ namespace CyraTia
             {
                 this.DebugLog = this.DebugLog + "<li><b>SubmitClick</b>";
             }
-            bool flag = string.IsNullOrEmpty(this.sendTo) && !string.IsNullOrEmpty(this.pTargetList);
-            bool flag3 = string.IsNullOrEmpty(this.sendTo) && !string.IsNullOrEmpty(this.redirectPage);
+            bool listOnly = string.IsNullOrEmpty(this.sendTo) && !string.IsNullOrEmpty(this.pTargetList);
+            bool redirectOnly = string.IsNullOrEmpty(this.sendTo) && !string.IsNullOrEmpty(this.redirectPage);
             if (!this.autoPostback && !base.Page.IsValid)
             {
                 if (this.trace)
@@ -77,14 +77,13 @@ namespace CyraTia
             }
             if (this.hasReCaptchaV2)
             {
-                Label label;
                 string reCaptchaResponse = HttpContext.Current.Request["g-recaptcha-response"];
                 if (this.trace)
                 {
                     this.DebugLog = this.DebugLog + "<li>reCaptcha Response=" + reCaptchaResponse;
                 }
-                bool flag6 = false;
-                bool flag7 = false;
+                bool reCaptchaValid = false;
+                bool reCaptchaRequestFailed = false;
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create("https://www.google.com/recaptcha/api/siteverify?secret=" + this.reCaptchaSecretKey + "&response=" + reCaptchaResponse);
                 try
                 {
@@ -97,22 +96,21 @@ namespace CyraTia
                             {
                                 this.DebugLog = this.DebugLog + "<li>reCaptcha JSON=" + JSONString;
                             }
-                            flag6 = JSONString.Contains("\"success\": true");
-                            this.LogEvent("valid=" + flag6);
+                            reCaptchaValid = JSONString.Contains("\"success\": true");
+                            this.LogEvent("valid=" + reCaptchaValid);
                         }
                     }
                 }
                 catch (WebException error)
                 {
-                    flag7 = true;
+                    reCaptchaRequestFailed = true;
                     this.lblMessageSent.Text = "<br>Google reCaptcha Error: " + error.Message;
                 }
-                if (!flag6)
+                if (!reCaptchaValid)
                 {
-                    if (flag7)
+                    if (reCaptchaRequestFailed)
                     {
-                        label = this.lblMessageSent;
-                        label.Text = label.Text + this.reCaptchaErrorMessage;
+                        this.lblMessageSent.Text = this.lblMessageSent.Text + this.reCaptchaErrorMessage;
                     }
                     else
                     {
@@ -171,10 +169,10 @@ namespace CyraTia
             host.pageSiteUrl = SPContext.Current.Web.Url;
             host.targetList = "";
             host.fStream = null;
-            bool flag8 = false;
+            bool duplicateValue = false;
             if (host.OK && !string.IsNullOrEmpty(this.pTargetList))
             {
-                string text = "Init";
+                string stage = "Init";
                 try
                 {
                     FormSettings settings = new FormSettings();
@@ -239,8 +237,7 @@ namespace CyraTia
                         }
                         catch (Exception exception3)
                         {
-                            Label label3 = this.lblMessageSent;
-                            label3.Text = label3.Text + "User Impersonation Error:" + exception3.Message;
+                            this.lblMessageSent.Text = this.lblMessageSent.Text + "User Impersonation Error:" + exception3.Message;
                             host.OK = false;
                         }
                         writeListAsUser = false;
@@ -271,8 +268,7 @@ namespace CyraTia
                         }
                         catch (Exception exception4)
                         {
-                            Label label4 = this.lblMessageSent;
-                            label4.Text = label4.Text + "Anonymous User Impersonation Error:" + exception4.Message;
+                            this.lblMessageSent.Text = this.lblMessageSent.Text + "Anonymous User Impersonation Error:" + exception4.Message;
                             host.OK = false;
                         }
                     }
@@ -336,7 +332,7 @@ namespace CyraTia
                         {
                             this.DebugLog = this.DebugLog + "<li>Write List Elevated";
                         }
-                        text = "general/elevated";
+                        stage = "general/elevated";
                         SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(settings.WriteList));
                     }
                     else if (settings.userID > 0)
@@ -344,7 +340,7 @@ namespace CyraTia
                         ImpersonationContext impersonation = new ImpersonationContext();
                         impersonation.Settings = settings;
                         impersonation.Host = host;
-                        text = "WriteListImpersonated";
+                        stage = "WriteListImpersonated";
                         if (this.trace)
                         {
                             this.DebugLog = this.DebugLog + "<li>Write List Impersonated";
@@ -538,8 +534,7 @@ namespace CyraTia
                                                     }
                                                     catch (Exception exception5)
                                                     {
-                                                        Label label5 = this.lblMessageSent;
-                                                        label5.Text = label5.Text + "<br>Referred Field Error (" + fieldName + "): " + exception5.Message;
+                                                        this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>Referred Field Error (" + fieldName + "): " + exception5.Message;
                                                     }
                                                 }
                                             }
@@ -601,7 +596,7 @@ namespace CyraTia
                     }
                     else
                     {
-                        text = "WriteList";
+                        stage = "WriteList";
                         if (this.trace)
                         {
                             this.DebugLog = this.DebugLog + "<li>Write List Regular";
@@ -1071,8 +1066,7 @@ namespace CyraTia
                                                         }
                                                         catch (Exception exception3)
                                                         {
-                                                            Label label6 = this.lblMessageSent;
-                                                            label6.Text = label6.Text + "<br>Referred Field Error (" + str17 + "): " + exception3.Message;
+                                                            this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>Referred Field Error (" + str17 + "): " + exception3.Message;
                                                         }
                                                     }
                                                 }
@@ -1129,8 +1123,7 @@ namespace CyraTia
                                                         catch (Exception exception4)
                                                         {
                                                             this.DebugLog = this.DebugLog + "<br>Form List Insert Error Static User " + fieldValue.Text + ":" + exception4.Message;
-                                                            Label label7 = this.lblMessageSent;
-                                                            label7.Text = label7.Text + "<br>Form List Insert Error Static User:<br>" + exception4.Message;
+                                                            this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>Form List Insert Error Static User:<br>" + exception4.Message;
                                                         }
                                                     }
                                                 }
@@ -1255,26 +1248,24 @@ namespace CyraTia
                 }
                 catch (Exception exception13)
                 {
-                    Label label2;
                     if (exception13.Message.Contains("doppelte Werte"))
                     {
                         this.lblMessageSent.Text = "<br>Dieser Teilnehmer ist schon angemeldet!";
-                        flag8 = true;
+                        duplicateValue = true;
                     }
                     else if (exception13.Message.Contains("duplicate values"))
                     {
                         this.lblMessageSent.Text = "<br>" + this.duplicateValueMessage;
-                        flag8 = true;
+                        duplicateValue = true;
                     }
                     else if (exception13.Message.Contains("valores duplicados"))
                     {
                         this.lblMessageSent.Text = "<br>" + this.duplicateValueMessage;
-                        flag8 = true;
+                        duplicateValue = true;
                     }
                     else
                     {
-                        label2 = this.lblMessageSent;
-                        label2.Text = label2.Text + "<br>Form List Insert Error (" + text + "): " + exception13.Message;
+                        this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>Form List Insert Error (" + stage + "): " + exception13.Message;
                     }
                     this.DebugLog = this.DebugLog + "<li>" + exception13.StackTrace;
                     host.OK = false;
@@ -1323,17 +1314,17 @@ namespace CyraTia
                     }
                     else if (strArray5[3].StartsWith("-["))
                     {
-                        string str20 = strArray5[3].Substring(2).Replace("]", "");
-                        int labelIndex = Array.IndexOf<string>(this.labels, str20);
-                        string text2 = this.tbox[labelIndex].Text;
+                        string amountLabel = strArray5[3].Substring(2).Replace("]", "");
+                        int labelIndex = Array.IndexOf<string>(this.labels, amountLabel);
+                        string amount = this.tbox[labelIndex].Text;
                         if (this.trace)
                         {
-                            this.DebugLog = this.DebugLog + "|" + text2;
+                            this.DebugLog = this.DebugLog + "|" + amount;
                         }
                         int num21 = int.Parse(item5[strArray5[2]].ToString());
                         if (num21 > 0)
                         {
-                            item5[strArray5[2]] = num21 - int.Parse(text2);
+                            item5[strArray5[2]] = num21 - int.Parse(amount);
                         }
                     }
                     else
@@ -1345,12 +1336,11 @@ namespace CyraTia
                 }
                 catch (Exception exception7)
                 {
-                    Label label8 = this.lblMessageSent;
-                    label8.Text = label8.Text + "<br>UpdateField Error: " + exception7.Message;
+                    this.lblMessageSent.Text = this.lblMessageSent.Text + "<br>UpdateField Error: " + exception7.Message;
                     this.DebugLog = this.DebugLog + "<li>" + exception7.StackTrace;
                 }
             }
-            if ((!flag && !flag3 && !flag8) || this.eventManager)
+            if ((!listOnly && !redirectOnly && !duplicateValue) || this.eventManager)
             {
                 string str21 = this._SendToCc;
                 string str22 = this._SendToBcc;
@@ -1410,8 +1400,7 @@ namespace CyraTia
                     }
                     catch (Exception exception8)
                     {
-                        Label label9 = this.lblMessageSent;
-                        label9.Text = label9.Text + "Recipient List Lookup Error: " + exception8.Message;
+                        this.lblMessageSent.Text = this.lblMessageSent.Text + "Recipient List Lookup Error: " + exception8.Message;
                         this.DebugLog = this.DebugLog + "<li>" + exception8.StackTrace;
                         host.OK = false;
                     }
@@ -1441,11 +1430,11 @@ namespace CyraTia
                 string str25 = "";
                 try
                 {
-                    bool flag12 = false;
-                    bool flag10 = true;
+                    bool plainText = false;
+                    bool withAttachments = true;
                     if (this.emailTemplate.EndsWith("/noattachments"))
                     {
-                        flag10 = false;
+                        withAttachments = false;
                         this.emailTemplate = this.emailTemplate.Replace("/noattachments", "");
                     }
                     if (!string.IsNullOrEmpty(this.emailTemplate))
@@ -1454,7 +1443,7 @@ namespace CyraTia
                         if (emailTemplateHTML.EndsWith("/plaintext"))
                         {
                             emailTemplateHTML = emailTemplateHTML.Replace("/plaintext", "");
-                            flag12 = true;
+                            plainText = true;
                         }
                         if (emailTemplateHTML.Contains("¦"))
                         {
@@ -2345,14 +2334,14 @@ namespace CyraTia
                     {
                         this.DebugLog = this.DebugLog + "<br>Subject=" + subject;
                     }
-                    bool flag14 = false;
+                    bool sendBySmtp = false;
                     string str52 = this.sentBy;
                     if (str52.EndsWith("/SMTP"))
                     {
                         str52 = str52.Replace("/SMTP", "");
-                        flag14 = true;
+                        sendBySmtp = true;
                     }
-                    bool flag16 = str52 == "{usermail}";
+                    bool senderIsUser = str52 == "{usermail}";
                     if (host.userInfoPresent)
                     {
                         str52 = str52.Replace("{usermail}", host.user.Email);
@@ -2389,7 +2378,7 @@ namespace CyraTia
                     {
                         this.DebugLog = this.DebugLog + "<br>Sender E-Mail=" + str52;
                     }
-                    if ((this.usesUpload && flag10) || flag14)
+                    if ((this.usesUpload && withAttachments) || sendBySmtp)
                     {
                         try
                         {
@@ -2411,7 +2400,7 @@ namespace CyraTia
                                     str52 = str52.Substring(0, num31);
                                     mail.From = new MailAddress(str52, str53);
                                 }
-                                else if (host.userInfoPresent && flag16)
+                                else if (host.userInfoPresent && senderIsUser)
                                 {
                                     mail.From = new MailAddress(str52, host.user.Name);
                                 }
@@ -2472,8 +2461,8 @@ namespace CyraTia
                                     }
                                     mail.ReplyToList.Add(new MailAddress(this.replyTo));
                                 }
-                                mail.IsBodyHtml = !flag12;
-                                if (flag12)
+                                mail.IsBodyHtml = !plainText;
+                                if (plainText)
                                 {
                                     emailTemplateHTML = emailTemplateHTML.Replace("<br>", Environment.NewLine);
                                 }
@@ -2488,12 +2477,12 @@ namespace CyraTia
                                 {
                                     if ((this.ftypes[num36] == "u") && (this.attachmentTarget != "listonly"))
                                     {
-                                        bool flag15 = this.fileUpload[num36].PostedFile != null;
+                                        bool hasFile = this.fileUpload[num36].PostedFile != null;
                                         if (this.trace)
                                         {
-                                            this.DebugLog = this.DebugLog + "<br>Upload check:" + flag15;
+                                            this.DebugLog = this.DebugLog + "<br>Upload check:" + hasFile;
                                         }
-                                        if (flag15)
+                                        if (hasFile)
                                         {
                                             this.fileUpload[num36].PostedFile.InputStream.Position = 0;
                                             int length = this.fileUpload[num36].PostedFile.ContentLength;
@@ -2572,12 +2561,12 @@ namespace CyraTia
                         catch (Exception exception10)
                         {
                             this.DebugLog = this.DebugLog + "<br>" + exception10.StackTrace;
-                            string text5 = "Form SMTP Send Error: " + exception10.Message;
+                            string errorText = "Form SMTP Send Error: " + exception10.Message;
                             if (this.trace)
                             {
-                                text5 = text5 + this.DebugLog;
+                                errorText = errorText + this.DebugLog;
                             }
-                            this.lblMessageSent.Text = text5;
+                            this.lblMessageSent.Text = errorText;
                             host.OK = false;
                         }
                     }
@@ -2619,7 +2608,7 @@ namespace CyraTia
                         }
                         dictionary.Add("from", str52);
                         dictionary.Add("subject", subject);
-                        if (!flag12)
+                        if (!plainText)
                         {
                             dictionary.Add("content-type", "text/html");
                         }
@@ -2640,7 +2629,7 @@ namespace CyraTia
                             dictionary2.Add("to", host.userInfoPresent ? str22.Replace("{usermail}", host.user.Email) : str22);
                             dictionary2.Add("from", str52);
                             dictionary2.Add("subject", subject);
-                            if (!flag12)
+                            if (!plainText)
                             {
                                 dictionary2.Add("content-type", "text/html");
                             }
@@ -2664,15 +2653,15 @@ namespace CyraTia
             {
                 try
                 {
-                    bool flag17 = this.redi != "noclear";
+                    bool clearFields = this.redi != "noclear";
                     for (int num39 = 0; num39 < this.fields.Length; num39++)
                     {
                         string str63 = this.ftypes[num39];
-                        string text6 = "";
+                        string fieldText = "";
                         if ((str63 == "t") || (str63 == "m"))
                         {
-                            text6 = this.tbox[num39].Text;
-                            if (flag17)
+                            fieldText = this.tbox[num39].Text;
+                            if (clearFields)
                             {
                                 this.tbox[num39].Text = "";
                             }
@@ -2683,12 +2672,12 @@ namespace CyraTia
                         }
                         else if (str63 == "h")
                         {
-                            text6 = this.HiddenFields[num39].Value;
+                            fieldText = this.HiddenFields[num39].Value;
                         }
                         else if (str63 == "y")
                         {
-                            text6 = this.richtext[num39].Text;
-                            if (flag17)
+                            fieldText = this.richtext[num39].Text;
+                            if (clearFields)
                             {
                                 this.richtext[num39].Text = "";
                             }
@@ -2699,8 +2688,8 @@ namespace CyraTia
                             {
                                 if (this.cbox[num39].Items[num40].Selected)
                                 {
-                                    text6 = this.cbox[num39].Items[num40].Text;
-                                    if (flag17)
+                                    fieldText = this.cbox[num39].Items[num40].Text;
+                                    if (clearFields)
                                     {
                                         this.cbox[num39].Items[num40].Selected = false;
                                     }
@@ -2709,8 +2698,8 @@ namespace CyraTia
                         }
                         else if (str63 == "r")
                         {
-                            text6 = this.radio[num39].SelectedValue;
-                            if (flag17)
+                            fieldText = this.radio[num39].SelectedValue;
+                            if (clearFields)
                             {
                                 this.radio[num39].SelectedIndex = -1;
                             }
@@ -2720,37 +2709,37 @@ namespace CyraTia
                             if (!this.DateControls[num39].IsDateEmpty)
                             {
                                 DateTime time4 = this.DateControls[num39].SelectedDate;
-                                text6 = time4.ToShortDateString();
+                                fieldText = time4.ToShortDateString();
                                 if (!this.DateControls[num39].DateOnly)
                                 {
                                     time4 = this.DateControls[num39].SelectedDate;
-                                    text6 = text6 + " " + time4.ToShortTimeString();
+                                    fieldText = fieldText + " " + time4.ToShortTimeString();
                                 }
                             }
-                            if (flag17)
+                            if (clearFields)
                             {
                                 this.DateControls[num39].ClearSelection();
                             }
                         }
                         else if (str63 == "d")
                         {
-                            text6 = this.drop[num39].SelectedValue;
-                            if (flag17)
+                            fieldText = this.drop[num39].SelectedValue;
+                            if (clearFields)
                             {
                                 this.drop[num39].SelectedIndex = 0;
                             }
                         }
                         else if (str63 == "l")
                         {
-                            text6 = this.lookup[num39].SelectedItem.Text;
-                            if (flag17)
+                            fieldText = this.lookup[num39].SelectedItem.Text;
+                            if (clearFields)
                             {
                                 this.lookup[num39].SelectedIndex = 0;
                             }
                         }
                         else if (str63 == "s")
                         {
-                            text6 = this.ftexts[num39];
+                            fieldText = this.ftexts[num39];
                         }
                         else if (str63 == "a")
                         {
@@ -2758,13 +2747,13 @@ namespace CyraTia
                         }
                         if (!string.IsNullOrEmpty(this.redi))
                         {
-                            this.redi = this.redi.Replace("{" + this.columns[num39] + "}", text6);
+                            this.redi = this.redi.Replace("{" + this.columns[num39] + "}", fieldText);
                             foreach (string str64 in HttpContext.Current.Request.QueryString)
                             {
                                 this.redi = this.redi.Replace("{" + str64 + "}", HttpContext.Current.Request.QueryString[str64].ToString());
                             }
                         }
-                        this.lblMessageSent.Text = this.lblMessageSent.Text.Replace("{" + this.labels[num39] + "}", text6);
+                        this.lblMessageSent.Text = this.lblMessageSent.Text.Replace("{" + this.labels[num39] + "}", fieldText);
                     }
                     this.lblMessageSent.Text = this.lblMessageSent.Text.Replace("{id}", host.itemID);
                     this.lblMessageSent.Text = this.lblMessageSent.Text.Replace("{list}", host.targetList);
@@ -2824,9 +2813,9 @@ namespace CyraTia
                     {
                         int encodeIndex = this.redi.IndexOf("{encode:");
                         int num25 = this.redi.IndexOf("}", encodeIndex + 1);
-                        string text7 = this.redi.Substring(encodeIndex + 8, (num25 - encodeIndex) - 8);
-                        string text8 = HttpServerUtility.UrlTokenEncode(Encoding.UTF8.GetBytes(text7));
-                        this.redi = this.redi.Replace("{encode:" + text7 + "}", text8);
+                        string toEncode = this.redi.Substring(encodeIndex + 8, (num25 - encodeIndex) - 8);
+                        string encoded = HttpServerUtility.UrlTokenEncode(Encoding.UTF8.GetBytes(toEncode));
+                        this.redi = this.redi.Replace("{encode:" + toEncode + "}", encoded);
                     }
                     if (this.redi.EndsWith("/newwindow"))
                     {
@@ -2876,13 +2865,13 @@ namespace CyraTia
                 }
                 if (this.hasCaptcha)
                 {
-                    string text9 = this.CreateCaptcha(this.captchaSize);
+                    string captchaCode = this.CreateCaptcha(this.captchaSize);
                     if (this.trace)
                     {
-                        this.DebugLog = this.DebugLog + "<br>SubmitCaptcha=" + text9;
+                        this.DebugLog = this.DebugLog + "<br>SubmitCaptcha=" + captchaCode;
                     }
-                    this.cvalidator.ValueToCompare = text9;
-                    this.captchaImg.ImageUrl = this.captchaImageUrl + this.captchaOptions + "&code=" + text9;
+                    this.cvalidator.ValueToCompare = captchaCode;
+                    this.captchaImg.ImageUrl = this.captchaImageUrl + this.captchaOptions + "&code=" + captchaCode;
                     return;
                 }
             }
