@@ -46,9 +46,9 @@ namespace CyraTia
             {
                 try
                 {
-                    foreach (string str2 in HttpContext.Current.Request.QueryString)
+                    foreach (string key in HttpContext.Current.Request.QueryString)
                     {
-                        this.checkField = this.checkField.Replace("{" + str2 + "}", SecurityElement.Escape(HttpContext.Current.Request.QueryString[str2].ToString()));
+                        this.checkField = this.checkField.Replace("{" + key + "}", SecurityElement.Escape(HttpContext.Current.Request.QueryString[key].ToString()));
                     }
                     if (this.trace)
                     {
@@ -317,9 +317,9 @@ namespace CyraTia
                         index = settings.listNam.IndexOf("~");
                         settings.listNam = settings.listNam.Substring(0, index);
                         settings.listPath = settings.listPath.Replace("~", "/");
-                        foreach (string str6 in HttpContext.Current.Request.QueryString)
+                        foreach (string key in HttpContext.Current.Request.QueryString)
                         {
-                            settings.listPath = settings.listPath.Replace("{" + str6 + "}", HttpContext.Current.Request.QueryString[str6].ToString());
+                            settings.listPath = settings.listPath.Replace("{" + key + "}", HttpContext.Current.Request.QueryString[key].ToString());
                         }
                         if (this.trace)
                         {
@@ -509,9 +509,9 @@ namespace CyraTia
                                             {
                                                 str10 = str10.Replace("{host}", this.remoteHost);
                                             }
-                                            foreach (string str11 in HttpContext.Current.Request.QueryString)
+                                            foreach (string key in HttpContext.Current.Request.QueryString)
                                             {
-                                                str10 = str10.Replace("{" + str11 + "}", HttpContext.Current.Request.QueryString[str11].ToString());
+                                                str10 = str10.Replace("{" + key + "}", HttpContext.Current.Request.QueryString[key].ToString());
                                             }
                                             if (str10.Contains("{"))
                                             {
@@ -940,9 +940,9 @@ namespace CyraTia
                                                 {
                                                     fieldValue.Text = fieldValue.Text.Replace("{fileextension}", settings.attachmentExtension);
                                                 }
-                                                foreach (string str14 in HttpContext.Current.Request.QueryString)
+                                                foreach (string key in HttpContext.Current.Request.QueryString)
                                                 {
-                                                    fieldValue.Text = fieldValue.Text.Replace("{" + str14 + "}", HttpContext.Current.Request.QueryString[str14].ToString());
+                                                    fieldValue.Text = fieldValue.Text.Replace("{" + key + "}", HttpContext.Current.Request.QueryString[key].ToString());
                                                 }
                                                 if (fieldValue.Text.Contains("{url"))
                                                 {
@@ -1342,8 +1342,8 @@ namespace CyraTia
             }
             if ((!listOnly && !redirectOnly && !duplicateValue) || this.eventManager)
             {
-                string str21 = this._SendToCc;
-                string str22 = this._SendToBcc;
+                string sendToCc = this._SendToCc;
+                string sendToBcc = this._SendToBcc;
                 if (this.sendTo.StartsWith("qs:"))
                 {
                     this.sendTo = this.SiteUserMail(HttpContext.Current.Request.QueryString[this.sendTo.Substring(3)]);
@@ -1405,13 +1405,13 @@ namespace CyraTia
                         host.OK = false;
                     }
                 }
-                if (str21.StartsWith("qs:"))
+                if (sendToCc.StartsWith("qs:"))
                 {
-                    str21 = this.SiteUserMail(HttpContext.Current.Request.QueryString[str21.Substring(3)]);
+                    sendToCc = this.SiteUserMail(HttpContext.Current.Request.QueryString[sendToCc.Substring(3)]);
                 }
-                if (str22.StartsWith("qs:"))
+                if (sendToBcc.StartsWith("qs:"))
                 {
-                    str22 = this.SiteUserMail((HttpContext.Current.Request.QueryString[str22.Substring(3)] ?? "").Replace("$", "@customer.example"));
+                    sendToBcc = this.SiteUserMail((HttpContext.Current.Request.QueryString[sendToBcc.Substring(3)] ?? "").Replace("$", "@customer.example"));
                 }
                 if (this.trace)
                 {
@@ -1427,7 +1427,7 @@ namespace CyraTia
                     this.DebugLog = this.DebugLog + "<br>creating Mail";
                 }
                 string emailTemplateHTML = "";
-                string str25 = "";
+                string bccBody = "";
                 try
                 {
                     bool plainText = false;
@@ -1448,7 +1448,7 @@ namespace CyraTia
                         if (emailTemplateHTML.Contains("¦"))
                         {
                             int splitIndex = emailTemplateHTML.IndexOf("¦");
-                            str25 = emailTemplateHTML.Substring(splitIndex + 1);
+                            bccBody = emailTemplateHTML.Substring(splitIndex + 1);
                             emailTemplateHTML = emailTemplateHTML.Substring(0, splitIndex);
                         }
                         if (this.trace)
@@ -1668,7 +1668,7 @@ namespace CyraTia
                             emailTemplateHTML = emailTemplateHTML.Replace("{" + str31 + "/email}", destinationList);
                             emailTemplateHTML = emailTemplateHTML.Replace("{" + str31 + "/key}", lookupList);
                             emailTemplateHTML = emailTemplateHTML.Replace("¬", "\r\n");
-                            str25 = str25.Replace("{" + str31 + "}", textValue);
+                            bccBody = bccBody.Replace("{" + str31 + "}", textValue);
                             if (iif != "")
                             {
                                 emailTemplateHTML = emailTemplateHTML.Replace("{" + str31 + "|" + iif + "}", textValue);
@@ -1682,13 +1682,13 @@ namespace CyraTia
                                 emailTemplateHTML = emailTemplateHTML.Replace("{usermail}", host.user.Email);
                                 emailTemplateHTML = emailTemplateHTML.Replace("{username}", host.user.Name);
                                 emailTemplateHTML = emailTemplateHTML.Replace("{uid}", host.user.LoginName);
-                                str25 = str25.Replace("{usermail}", host.user.Email);
-                                str25 = str25.Replace("{username}", host.user.Name);
-                                str25 = str25.Replace("{uid}", host.user.LoginName);
+                                bccBody = bccBody.Replace("{usermail}", host.user.Email);
+                                bccBody = bccBody.Replace("{username}", host.user.Name);
+                                bccBody = bccBody.Replace("{uid}", host.user.LoginName);
                             }
                             emailTemplateHTML = emailTemplateHTML.Replace("{url}", host.pageAbsUrl);
                             emailTemplateHTML = emailTemplateHTML.Replace("{siteurl}", host.pageSiteUrl);
-                            str25 = str25.Replace("{url}", host.pageAbsUrl);
+                            bccBody = bccBody.Replace("{url}", host.pageAbsUrl);
                             if (emailTemplateHTML.Contains("{host}"))
                             {
                                 emailTemplateHTML = emailTemplateHTML.Replace("{host}", this.remoteHost);
@@ -1701,9 +1701,9 @@ namespace CyraTia
                             {
                                 emailTemplateHTML = emailTemplateHTML.Replace("{id}", host.itemID);
                             }
-                            if (str25.Contains("{id}"))
+                            if (bccBody.Contains("{id}"))
                             {
-                                str25 = str25.Replace("{id}", host.itemID);
+                                bccBody = bccBody.Replace("{id}", host.itemID);
                             }
                             if (emailTemplateHTML.Contains("{header}"))
                             {
@@ -1717,9 +1717,9 @@ namespace CyraTia
                             {
                                 emailTemplateHTML = emailTemplateHTML.Replace("{now}", DateTime.Now.ToString());
                             }
-                            foreach (string str32 in HttpContext.Current.Request.QueryString)
+                            foreach (string key in HttpContext.Current.Request.QueryString)
                             {
-                                emailTemplateHTML = emailTemplateHTML.Replace("{" + str32 + "}", HttpContext.Current.Request.QueryString[str32].ToString());
+                                emailTemplateHTML = emailTemplateHTML.Replace("{" + key + "}", HttpContext.Current.Request.QueryString[key].ToString());
                             }
                             if (emailTemplateHTML.Contains("{url"))
                             {
@@ -1789,53 +1789,53 @@ namespace CyraTia
                                     {
                                         emailTemplateHTML = emailTemplateHTML.Replace("{name}", (string)userInfo["Title"]);
                                     }
-                                    if (str25.Contains("{firstname}"))
+                                    if (bccBody.Contains("{firstname}"))
                                     {
-                                        str25 = str25.Replace("{firstname}", (string)userInfo["FirstName"]);
+                                        bccBody = bccBody.Replace("{firstname}", (string)userInfo["FirstName"]);
                                     }
-                                    if (str25.Contains("{lastname}"))
+                                    if (bccBody.Contains("{lastname}"))
                                     {
-                                        str25 = str25.Replace("{lastname}", (string)userInfo["LastName"]);
+                                        bccBody = bccBody.Replace("{lastname}", (string)userInfo["LastName"]);
                                     }
-                                    if (str25.Contains("{first name}"))
+                                    if (bccBody.Contains("{first name}"))
                                     {
-                                        str25 = str25.Replace("{first name}", (string)userInfo["First name"]);
+                                        bccBody = bccBody.Replace("{first name}", (string)userInfo["First name"]);
                                     }
-                                    if (str25.Contains("{last name}"))
+                                    if (bccBody.Contains("{last name}"))
                                     {
-                                        str25 = str25.Replace("{last name}", (string)userInfo["Last name"]);
+                                        bccBody = bccBody.Replace("{last name}", (string)userInfo["Last name"]);
                                     }
-                                    if (str25.Contains("{workphone}"))
+                                    if (bccBody.Contains("{workphone}"))
                                     {
-                                        str25 = str25.Replace("{workphone}", (string)userInfo["WorkPhone"]);
+                                        bccBody = bccBody.Replace("{workphone}", (string)userInfo["WorkPhone"]);
                                     }
-                                    if (str25.Contains("{department}"))
+                                    if (bccBody.Contains("{department}"))
                                     {
-                                        str25 = str25.Replace("{department}", (string)userInfo["Department"]);
+                                        bccBody = bccBody.Replace("{department}", (string)userInfo["Department"]);
                                     }
-                                    if (str25.Contains("{jobtitle}"))
+                                    if (bccBody.Contains("{jobtitle}"))
                                     {
-                                        str25 = str25.Replace("{jobtitle}", (string)userInfo["SPSJobTitle"]);
+                                        bccBody = bccBody.Replace("{jobtitle}", (string)userInfo["SPSJobTitle"]);
                                     }
-                                    if (str25.Contains("{office}"))
+                                    if (bccBody.Contains("{office}"))
                                     {
-                                        str25 = str25.Replace("{office}", (string)userInfo["Office"]);
+                                        bccBody = bccBody.Replace("{office}", (string)userInfo["Office"]);
                                     }
-                                    if (str25.Contains("{sipaddress}"))
+                                    if (bccBody.Contains("{sipaddress}"))
                                     {
-                                        str25 = str25.Replace("{sipaddress}", (string)userInfo["SipAddress"]);
+                                        bccBody = bccBody.Replace("{sipaddress}", (string)userInfo["SipAddress"]);
                                     }
-                                    if (str25.Contains("{mobilephone}"))
+                                    if (bccBody.Contains("{mobilephone}"))
                                     {
-                                        str25 = str25.Replace("{mobilephone}", (string)userInfo["MobilePhone"]);
+                                        bccBody = bccBody.Replace("{mobilephone}", (string)userInfo["MobilePhone"]);
                                     }
-                                    if (str25.Contains("{title}"))
+                                    if (bccBody.Contains("{title}"))
                                     {
-                                        str25 = str25.Replace("{title}", (string)userInfo["JobTitle"]);
+                                        bccBody = bccBody.Replace("{title}", (string)userInfo["JobTitle"]);
                                     }
-                                    if (str25.Contains("{name}"))
+                                    if (bccBody.Contains("{name}"))
                                     {
-                                        str25 = str25.Replace("{name}", (string)userInfo["Title"]);
+                                        bccBody = bccBody.Replace("{name}", (string)userInfo["Title"]);
                                     }
                                 }
                                 catch (Exception exception)
@@ -2084,14 +2084,14 @@ namespace CyraTia
                                     }
                                     str45 = str45.Replace("{url}", host.pageAbsUrl);
                                     str45 = str45.Replace("{siteurl}", host.pageSiteUrl);
-                                    foreach (string str46 in HttpContext.Current.Request.QueryString)
+                                    foreach (string key in HttpContext.Current.Request.QueryString)
                                     {
-                                        string str47 = HttpContext.Current.Request.QueryString[str46].ToString();
-                                        if (str46 == "page")
+                                        string queryValue = HttpContext.Current.Request.QueryString[key].ToString();
+                                        if (key == "page")
                                         {
-                                            str47 = str47.Replace(" ", "%20");
+                                            queryValue = queryValue.Replace(" ", "%20");
                                         }
-                                        str45 = str45.Replace("{" + str46 + "}", str47);
+                                        str45 = str45.Replace("{" + key + "}", queryValue);
                                     }
                                     if (str45.Contains("{url"))
                                     {
@@ -2193,11 +2193,11 @@ namespace CyraTia
                     {
                         recipients = recipients.Replace("{usermail}", host.user.Email);
                     }
-                    if ((recipients.Contains("{") || str21.Contains("{")) || (str22.Contains("{") || subject.Contains("{")))
+                    if ((recipients.Contains("{") || sendToCc.Contains("{")) || (sendToBcc.Contains("{") || subject.Contains("{")))
                     {
                         for (int num26 = 0; num26 < this.labels.Length; num26++)
                         {
-                            if ((recipients.Contains("{" + this.labels[num26] + "}") || str21.Contains("{" + this.labels[num26] + "}")) || (str22.Contains("{" + this.labels[num26] + "}") || subject.Contains("{" + this.labels[num26] + "}")))
+                            if ((recipients.Contains("{" + this.labels[num26] + "}") || sendToCc.Contains("{" + this.labels[num26] + "}")) || (sendToBcc.Contains("{" + this.labels[num26] + "}") || subject.Contains("{" + this.labels[num26] + "}")))
                             {
                                 string input = "";
                                 if (this.tbox[num26] != null)
@@ -2271,8 +2271,8 @@ namespace CyraTia
                                 }
                                 recipients = recipients.Replace("!", "@");
                                 recipients = recipients.Replace("$", ".");
-                                str21 = str21.Replace("{" + this.labels[num26] + "}", input);
-                                str22 = str22.Replace("{" + this.labels[num26] + "}", input);
+                                sendToCc = sendToCc.Replace("{" + this.labels[num26] + "}", input);
+                                sendToBcc = sendToBcc.Replace("{" + this.labels[num26] + "}", input);
                             }
                         }
                     }
@@ -2295,7 +2295,7 @@ namespace CyraTia
                         int hashIndex = recipients.IndexOf(";#");
                         recipients = recipients.Substring(hashIndex + 2);
                     }
-                    string str51 = "";
+                    string lookupSubject = "";
                     if (recipients.Contains("~subject="))
                     {
                         if (this.trace)
@@ -2303,10 +2303,10 @@ namespace CyraTia
                             this.DebugLog = this.DebugLog + "<br>SendTo Subject=" + recipients;
                         }
                         int subjectIndex = recipients.IndexOf("~subject=");
-                        str51 = recipients.Substring(subjectIndex + 9);
+                        lookupSubject = recipients.Substring(subjectIndex + 9);
                         if (this.trace)
                         {
-                            this.DebugLog = this.DebugLog + "<br>Lookup Subject=" + str51;
+                            this.DebugLog = this.DebugLog + "<br>Lookup Subject=" + lookupSubject;
                         }
                         recipients = recipients.Substring(0, subjectIndex);
                     }
@@ -2315,7 +2315,7 @@ namespace CyraTia
                         this.DebugLog = this.DebugLog + "<br>Recipient(s)=" + recipients;
                     }
                     subject = subject.Replace("{id}", host.itemID);
-                    subject = subject.Replace("{lookup}", str51);
+                    subject = subject.Replace("{lookup}", lookupSubject);
                     if (subject.Contains("{random}"))
                     {
                         Random rnd = new Random(DateTime.Now.Millisecond);
@@ -2335,28 +2335,28 @@ namespace CyraTia
                         this.DebugLog = this.DebugLog + "<br>Subject=" + subject;
                     }
                     bool sendBySmtp = false;
-                    string str52 = this.sentBy;
-                    if (str52.EndsWith("/SMTP"))
+                    string senderMail = this.sentBy;
+                    if (senderMail.EndsWith("/SMTP"))
                     {
-                        str52 = str52.Replace("/SMTP", "");
+                        senderMail = senderMail.Replace("/SMTP", "");
                         sendBySmtp = true;
                     }
-                    bool senderIsUser = str52 == "{usermail}";
+                    bool senderIsUser = senderMail == "{usermail}";
                     if (host.userInfoPresent)
                     {
-                        str52 = str52.Replace("{usermail}", host.user.Email);
-                        str52 = str52.Replace("{username}", host.user.Name);
+                        senderMail = senderMail.Replace("{usermail}", host.user.Email);
+                        senderMail = senderMail.Replace("{username}", host.user.Name);
                     }
-                    if (str52.StartsWith("{"))
+                    if (senderMail.StartsWith("{"))
                     {
-                        str52 = str52.Substring(1, str52.Length - 2);
+                        senderMail = senderMail.Substring(1, senderMail.Length - 2);
                         for (int num29 = 0; num29 < this.labels.Length; num29++)
                         {
-                            if (this.labels[num29] == str52)
+                            if (this.labels[num29] == senderMail)
                             {
                                 if (this.tbox[num29] != null)
                                 {
-                                    str52 = this.tbox[num29].Text;
+                                    senderMail = this.tbox[num29].Text;
                                 }
                                 else
                                 {
@@ -2367,7 +2367,7 @@ namespace CyraTia
                                     for (int num30 = 0; num30 <= (this.peopleEditors[num29].ResolvedEntities.Count - 1); num30++)
                                     {
                                         PickerEntity entity8 = (PickerEntity)this.peopleEditors[num29].ResolvedEntities[num30];
-                                        str52 = Convert.ToString(entity8.EntityData["Email"]);
+                                        senderMail = Convert.ToString(entity8.EntityData["Email"]);
                                     }
                                 }
                                 break;
@@ -2376,7 +2376,7 @@ namespace CyraTia
                     }
                     if (this.trace)
                     {
-                        this.DebugLog = this.DebugLog + "<br>Sender E-Mail=" + str52;
+                        this.DebugLog = this.DebugLog + "<br>Sender E-Mail=" + senderMail;
                     }
                     if ((this.usesUpload && withAttachments) || sendBySmtp)
                     {
@@ -2392,21 +2392,21 @@ namespace CyraTia
                                 using var smtp = new SmtpClient(outboundMail);
                                 smtp.UseDefaultCredentials = true;
                                 using MailMessage mail = new MailMessage();
-                                string str53 = "";
-                                if (str52.Contains(":"))
+                                string senderName = "";
+                                if (senderMail.Contains(":"))
                                 {
-                                    int num31 = str52.IndexOf(":");
-                                    str53 = str52.Substring(num31 + 1);
-                                    str52 = str52.Substring(0, num31);
-                                    mail.From = new MailAddress(str52, str53);
+                                    int num31 = senderMail.IndexOf(":");
+                                    senderName = senderMail.Substring(num31 + 1);
+                                    senderMail = senderMail.Substring(0, num31);
+                                    mail.From = new MailAddress(senderMail, senderName);
                                 }
                                 else if (host.userInfoPresent && senderIsUser)
                                 {
-                                    mail.From = new MailAddress(str52, host.user.Name);
+                                    mail.From = new MailAddress(senderMail, host.user.Name);
                                 }
                                 else
                                 {
-                                    mail.From = new MailAddress(str52);
+                                    mail.From = new MailAddress(senderMail);
                                 }
                                 string[] strArray10 = recipients.Replace(',', ';').Split(new char[] { ';' });
                                 for (int num32 = 0; num32 < strArray10.Length; num32++)
@@ -2417,13 +2417,13 @@ namespace CyraTia
                                     }
                                     mail.To.Add(new MailAddress(strArray10[num32]));
                                 }
-                                if (!string.IsNullOrEmpty(str21))
+                                if (!string.IsNullOrEmpty(sendToCc))
                                 {
                                     if (host.userInfoPresent)
                                     {
-                                        str21 = str21.Replace("{usermail}", host.user.Email);
+                                        sendToCc = sendToCc.Replace("{usermail}", host.user.Email);
                                     }
-                                    string[] strArray11 = str21.Replace(',', ';').Split(new char[] { ';' });
+                                    string[] strArray11 = sendToCc.Replace(',', ';').Split(new char[] { ';' });
                                     for (int num33 = 0; num33 < strArray11.Length; num33++)
                                     {
                                         if (this.trace)
@@ -2433,13 +2433,13 @@ namespace CyraTia
                                         mail.CC.Add(new MailAddress(strArray11[num33]));
                                     }
                                 }
-                                if (!string.IsNullOrEmpty(str22) && string.IsNullOrEmpty(str25))
+                                if (!string.IsNullOrEmpty(sendToBcc) && string.IsNullOrEmpty(bccBody))
                                 {
                                     if (host.userInfoPresent)
                                     {
-                                        str22 = str22.Replace("{usermail}", host.user.Email);
+                                        sendToBcc = sendToBcc.Replace("{usermail}", host.user.Email);
                                     }
-                                    string[] strArray12 = str22.Replace(',', ';').Split(new char[] { ';' });
+                                    string[] strArray12 = sendToBcc.Replace(',', ';').Split(new char[] { ';' });
                                     for (int num34 = 0; num34 < strArray12.Length; num34++)
                                     {
                                         if (this.trace)
@@ -2510,22 +2510,22 @@ namespace CyraTia
                                     }
                                 }
                                 smtp.Send(mail);
-                                if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(str25))
+                                if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(bccBody))
                                 {
                                     using MailMessage message3 = new MailMessage();
-                                    if (!string.IsNullOrEmpty(str53))
+                                    if (!string.IsNullOrEmpty(senderName))
                                     {
-                                        message3.From = new MailAddress(str52, str53);
+                                        message3.From = new MailAddress(senderMail, senderName);
                                     }
                                     else
                                     {
-                                        message3.From = new MailAddress(str52);
+                                        message3.From = new MailAddress(senderMail);
                                     }
                                     if (host.userInfoPresent)
                                     {
-                                        str22 = str22.Replace("{usermail}", host.user.Email);
+                                        sendToBcc = sendToBcc.Replace("{usermail}", host.user.Email);
                                     }
-                                    string[] strArray13 = str22.Split(new char[] { ';' });
+                                    string[] strArray13 = sendToBcc.Split(new char[] { ';' });
                                     for (int num37 = 0; num37 < strArray13.Length; num37++)
                                     {
                                         if (this.trace)
@@ -2543,7 +2543,7 @@ namespace CyraTia
                                         message3.ReplyToList.Add(new MailAddress(this.replyToBcc));
                                     }
                                     message3.IsBodyHtml = true;
-                                    message3.Body = str25;
+                                    message3.Body = bccBody;
                                     message3.Subject = subject;
                                     if (this.mailPriority == "high")
                                     {
@@ -2578,35 +2578,35 @@ namespace CyraTia
                         }
                         StringDictionary dictionary = new StringDictionary();
                         dictionary.Add("to", recipients);
-                        if (!string.IsNullOrEmpty(str21))
+                        if (!string.IsNullOrEmpty(sendToCc))
                         {
                             if (host.userInfoPresent)
                             {
-                                str21 = str21.Replace("{usermail}", host.user.Email);
+                                sendToCc = sendToCc.Replace("{usermail}", host.user.Email);
                             }
                             if (this.trace)
                             {
-                                this.DebugLog = this.DebugLog + "<br>Cc=" + str21;
+                                this.DebugLog = this.DebugLog + "<br>Cc=" + sendToCc;
                             }
-                            dictionary.Add("cc", str21);
+                            dictionary.Add("cc", sendToCc);
                         }
-                        if (!string.IsNullOrEmpty(str22) && string.IsNullOrEmpty(str25))
+                        if (!string.IsNullOrEmpty(sendToBcc) && string.IsNullOrEmpty(bccBody))
                         {
                             if (host.userInfoPresent)
                             {
-                                str22 = str22.Replace("{usermail}", host.user.Email);
+                                sendToBcc = sendToBcc.Replace("{usermail}", host.user.Email);
                             }
                             if (this.trace)
                             {
-                                this.DebugLog = this.DebugLog + "<br>Bcc=" + str22;
+                                this.DebugLog = this.DebugLog + "<br>Bcc=" + sendToBcc;
                             }
-                            dictionary.Add("bcc", str22);
+                            dictionary.Add("bcc", sendToBcc);
                         }
                         if (this.trace)
                         {
                             this.DebugLog = this.DebugLog + "<br>creating sender";
                         }
-                        dictionary.Add("from", str52);
+                        dictionary.Add("from", senderMail);
                         dictionary.Add("subject", subject);
                         if (!plainText)
                         {
@@ -2623,17 +2623,17 @@ namespace CyraTia
                             this.DebugLog = this.DebugLog + "<br>sending mail";
                         }
                         SPUtility.SendEmail(SPContext.Current.Web, dictionary, emailTemplateHTML);
-                        if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(str25))
+                        if (!string.IsNullOrEmpty(this._SendToBcc) && !string.IsNullOrEmpty(bccBody))
                         {
                             StringDictionary dictionary2 = new StringDictionary();
-                            dictionary2.Add("to", host.userInfoPresent ? str22.Replace("{usermail}", host.user.Email) : str22);
-                            dictionary2.Add("from", str52);
+                            dictionary2.Add("to", host.userInfoPresent ? sendToBcc.Replace("{usermail}", host.user.Email) : sendToBcc);
+                            dictionary2.Add("from", senderMail);
                             dictionary2.Add("subject", subject);
                             if (!plainText)
                             {
                                 dictionary2.Add("content-type", "text/html");
                             }
-                            SPUtility.SendEmail(SPContext.Current.Web, dictionary2, str25);
+                            SPUtility.SendEmail(SPContext.Current.Web, dictionary2, bccBody);
                         }
                     }
                 }
@@ -2748,9 +2748,9 @@ namespace CyraTia
                         if (!string.IsNullOrEmpty(this.redi))
                         {
                             this.redi = this.redi.Replace("{" + this.columns[num39] + "}", fieldText);
-                            foreach (string str64 in HttpContext.Current.Request.QueryString)
+                            foreach (string key in HttpContext.Current.Request.QueryString)
                             {
-                                this.redi = this.redi.Replace("{" + str64 + "}", HttpContext.Current.Request.QueryString[str64].ToString());
+                                this.redi = this.redi.Replace("{" + key + "}", HttpContext.Current.Request.QueryString[key].ToString());
                             }
                         }
                         this.lblMessageSent.Text = this.lblMessageSent.Text.Replace("{" + this.labels[num39] + "}", fieldText);
