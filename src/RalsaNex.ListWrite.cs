@@ -482,7 +482,7 @@ namespace CyraTia {
 											if (tempValue.Contains("{host}")) tempValue = tempValue.Replace("{host}", form.remoteHost);
 											if (tempValue.Contains("{fileextension}")) tempValue = tempValue.Replace("{fileextension}", attachmentExtension);
 											foreach (string s in HttpContext.Current.Request.QueryString) {
-												tempValue = tempValue.Replace("{" + s + "" + "}", HttpContext.Current.Request.QueryString[s].ToString());
+												tempValue = tempValue.Replace("{" + s + "}", HttpContext.Current.Request.QueryString[s].ToString());
 											}
 											if (tempValue.Contains("{url")) {
 												string urlString = this.Host.pageAbsUrl;
@@ -533,7 +533,7 @@ namespace CyraTia {
 													string fldName = tempValue.Substring(strPos1 + 1, strPos2 - strPos1 - 1);
 													if (form.trace) form.DebugLog += "<br>Referred static field:{" + fldName + "}";
 													try {
-														string fldValue = ((object)myItem[fldName]).ToString();
+														string fldValue = myItem[fldName].ToString();
 														if (myItem.Fields[fldName].Type == SPFieldType.DateTime) {
 															System.DateTime rdate;
 															if (DateTime.TryParse(fldValue, out rdate)) {
@@ -692,7 +692,7 @@ namespace CyraTia {
 								if (idy > 0) {
 									string txtSub = txt.Substring(idx + 2, idy - idx - 2);
 									//uses raw values, no format
-									string itemVal = ((object)myItem[txtSub]).ToString();
+									string itemVal = myItem[txtSub].ToString();
 									if (itemVal.Contains(";#")) {
 										idx = itemVal.IndexOf(";#");
 										itemVal = itemVal.Substring(idx + 2);

@@ -108,7 +108,7 @@ namespace CyraTia
 			                                }
 			                                else if(ftype == "y")
 			                                {
-                                                ((TextBox)richtext[i]).Text = fv;
+                                                richtext[i].Text = fv;
 			                                }
 			                                else if(ftype == "d")
 			                                {

@@ -353,8 +353,7 @@ namespace CyraTia
                             {
                                 web2.AllowUnsafeUpdates = true;
                                 SPList list2 = web2.Lists[settings.listNam];
-                                SPListItem item = null;
-                                item = list2.Items.Add();
+                                SPListItem item = list2.Items.Add();
                                 for (int j = 0; j < this.fields.Length; j++)
                                 {
                                     if (!(((this.ftypes[j] != "x") && (this.ftypes[j] != "b")) && ((this.ftypes[j] != "k") && (this.ftypes[j] != "z"))))
@@ -554,7 +553,7 @@ namespace CyraTia
                                             {
                                                 this.DebugLog = this.DebugLog + "<br>Filesize=" + this.fileUpload[j].PostedFile.ContentLength;
                                             }
-                                            if ((this.uploadFileSizeLimit > 0) && (this.fileUpload[j].PostedFile.ContentLength > (this.uploadFileSizeLimit * 0x400)))
+                                            if ((this.uploadFileSizeLimit > 0) && (this.fileUpload[j].PostedFile.ContentLength > (this.uploadFileSizeLimit * 1024)))
                                             {
                                                 this.lblMessageSent.Text = "File size exceeds limit of " + this.uploadFileSizeLimit + "KB";
                                                 return;
@@ -652,20 +651,20 @@ namespace CyraTia
                                 for (int l = 0; l < this.fields.Length; l++)
                                 {
                                     CommentTextHolder fieldValue = new CommentTextHolder();
-                                    string str13 = this.ftypes[l];
-                                    if ((((str13 != "x") && (str13 != "b")) && (str13 != "k")) && (str13 != "z"))
+                                    string ftype = this.ftypes[l];
+                                    if ((((ftype != "x") && (ftype != "b")) && (ftype != "k")) && (ftype != "z"))
                                     {
                                         SPFieldType type = SPFieldType.Text;
-                                        if ((str13 != "u") && (this.columns[l] != "AEComment"))
+                                        if ((ftype != "u") && (this.columns[l] != "AEComment"))
                                         {
                                             type = destItem.Fields[this.columns[l]].Type;
                                             if (this.trace)
                                             {
-                                                this.DebugLog = this.DebugLog + "<br>Field=" + this.columns[l] + "|" + str13 + "|coltype=" + type;
+                                                this.DebugLog = this.DebugLog + "<br>Field=" + this.columns[l] + "|" + ftype + "|coltype=" + type;
                                             }
                                         }
                                         fieldValue.Text = "";
-                                        if ((str13 == "t") || (str13 == "m"))
+                                        if ((ftype == "t") || (ftype == "m"))
                                         {
                                             if (!string.IsNullOrEmpty(this.tbox[l].Text))
                                             {
@@ -723,7 +722,7 @@ namespace CyraTia
                                                 }
                                             }
                                         }
-                                        else if (str13 == "h")
+                                        else if (ftype == "h")
                                         {
                                             if (!string.IsNullOrEmpty(this.HiddenFields[l].Value))
                                             {
@@ -739,14 +738,14 @@ namespace CyraTia
                                                 destItem[this.columns[l]] = fieldValue.Text;
                                             }
                                         }
-                                        else if (str13 == "y")
+                                        else if (ftype == "y")
                                         {
                                             if (!string.IsNullOrEmpty(this.richtext[l].Text))
                                             {
                                                 destItem[this.columns[l]] = this.richtext[l].Text;
                                             }
                                         }
-                                        else if ((str13 == "c") && (l != this.anonCheckbox))
+                                        else if ((ftype == "c") && (l != this.anonCheckbox))
                                         {
                                             for (int num11 = 0; num11 < this.cbox[l].Items.Count; num11++)
                                             {
@@ -772,12 +771,12 @@ namespace CyraTia
                                             }
                                             destItem[this.columns[l]] = fieldValue.Text;
                                         }
-                                        else if (str13 == "r")
+                                        else if (ftype == "r")
                                         {
                                             fieldValue.Text = this.radio[l].SelectedValue;
                                             destItem[this.columns[l]] = fieldValue.Text;
                                         }
-                                        else if (str13 == "d")
+                                        else if (ftype == "d")
                                         {
                                             if (this.lookupAlternate[l])
                                             {
@@ -803,7 +802,7 @@ namespace CyraTia
                                             destItem[this.columns[l]] = fieldValue.Text;
                                             statusHolder.commentStatus = fieldValue.Text;
                                         }
-                                        else if (str13 == "l")
+                                        else if (ftype == "l")
                                         {
                                             if (this.trace)
                                             {
@@ -847,14 +846,14 @@ namespace CyraTia
                                                 }
                                             }
                                         }
-                                        else if (str13 == "p")
+                                        else if (ftype == "p")
                                         {
                                             if (!this.DateControls[l].IsDateEmpty)
                                             {
                                                 destItem[this.columns[l]] = this.DateControls[l].SelectedDate;
                                             }
                                         }
-                                        else if (str13 == "a")
+                                        else if (ftype == "a")
                                         {
                                             if (this.peopleEditors[l].ResolvedEntities.Count > 0)
                                             {
@@ -910,7 +909,7 @@ namespace CyraTia
                                                 }
                                             }
                                         }
-                                        else if (str13 == "s")
+                                        else if (ftype == "s")
                                         {
                                             fieldValue.Text = this.ftexts[l];
                                             if (this.trace)
@@ -1133,7 +1132,7 @@ namespace CyraTia
                                                 }
                                             }
                                         }
-                                        else if (((str13 == "u") && this.usesUpload) && (this.attachmentTarget != "mailonly"))
+                                        else if (((ftype == "u") && this.usesUpload) && (this.attachmentTarget != "mailonly"))
                                         {
                                             if (this.trace)
                                             {
@@ -1145,7 +1144,7 @@ namespace CyraTia
                                                 {
                                                     this.DebugLog = this.DebugLog + "<br>Filesize=" + this.fileUpload[l].PostedFile.ContentLength;
                                                 }
-                                                if ((this.uploadFileSizeLimit > 0) && (this.fileUpload[l].PostedFile.ContentLength > (this.uploadFileSizeLimit * 0x400)))
+                                                if ((this.uploadFileSizeLimit > 0) && (this.fileUpload[l].PostedFile.ContentLength > (this.uploadFileSizeLimit * 1024)))
                                                 {
                                                     this.lblMessageSent.Text = "File size exceeds limit of " + this.uploadFileSizeLimit + "KB";
                                                     return;
@@ -1892,28 +1891,28 @@ namespace CyraTia
                         StringBuilder builder = new StringBuilder();
                         for (int num24 = 0; num24 < this.fields.Length; num24++)
                         {
-                            string str35 = this.ftypes[num24];
+                            string ftype = this.ftypes[num24];
                             if (this.trace)
                             {
-                                this.DebugLog = this.DebugLog + "<br>- " + this.labels[num24] + "|" + str35;
+                                this.DebugLog = this.DebugLog + "<br>- " + this.labels[num24] + "|" + ftype;
                             }
-                            if ((str35 != "v") && (str35 != "g"))
+                            if ((ftype != "v") && (ftype != "g"))
                             {
-                                if (((str35 != "x") && (str35 != "u")) && ((this.labels[num24].Length > 0) && (this.labels[num24] != "nolabel")) && (this.labels[num24] != "empty"))
+                                if (((ftype != "x") && (ftype != "u")) && ((this.labels[num24].Length > 0) && (this.labels[num24] != "nolabel")) && (this.labels[num24] != "empty"))
                                 {
                                     builder.Append(this.labels[num24] + ": ");
                                 }
-                                if (str35 != "x")
+                                if (ftype != "x")
                                 {
                                     builder.Append("<strong>");
                                 }
-                                if ((str35 == "t") || (str35 == "m"))
+                                if ((ftype == "t") || (ftype == "m"))
                                 {
                                     string str36 = this.tbox[num24].Text;
                                     str36 = str36.Replace(Environment.NewLine, @"<br>");
                                     builder.AppendLine(str36 + "<br>");
                                 }
-                                else if (str35 == "h")
+                                else if (ftype == "h")
                                 {
                                     string str37 = this.HiddenFields[num24].Value;
                                     if (str37.Contains("{now}"))
@@ -1930,11 +1929,11 @@ namespace CyraTia
                                     }
                                     builder.AppendLine(str37 + "<br>");
                                 }
-                                else if (str35 == "y")
+                                else if (ftype == "y")
                                 {
                                     builder.AppendLine(this.richtext[num24].Text + "<br>");
                                 }
-                                else if ((str35 == "c") && (num24 != this.anonCheckbox))
+                                else if ((ftype == "c") && (num24 != this.anonCheckbox))
                                 {
                                     int num25 = 0;
                                     string str38 = "";
@@ -1956,11 +1955,11 @@ namespace CyraTia
                                     }
                                     builder.AppendLine(str38 + "<br/>");
                                 }
-                                else if (str35 == "r")
+                                else if (ftype == "r")
                                 {
                                     builder.AppendLine(this.radio[num24].SelectedValue + "<br>");
                                 }
-                                else if (str35 == "d")
+                                else if (ftype == "d")
                                 {
                                     if (this.lookupAlternate[num24])
                                     {
@@ -1971,7 +1970,7 @@ namespace CyraTia
                                         builder.AppendLine(this.drop[num24].SelectedValue + "<br>");
                                     }
                                 }
-                                else if (str35 == "l")
+                                else if (ftype == "l")
                                 {
                                     if (this.lookupAlternate[num24])
                                     {
@@ -1982,7 +1981,7 @@ namespace CyraTia
                                         builder.AppendLine(this.lookup[num24].SelectedItem.Text + "<br>");
                                     }
                                 }
-                                else if (str35 == "p")
+                                else if (ftype == "p")
                                 {
                                     if (this.DateControls[num24].TimeOnly)
                                     {
@@ -2004,7 +2003,7 @@ namespace CyraTia
                                     }
                                     builder.AppendLine("<br>");
                                 }
-                                else if (str35 == "a")
+                                else if (ftype == "a")
                                 {
                                     if (this.peopleEditors[num24].ResolvedEntities.Count > 0)
                                     {
@@ -2022,7 +2021,7 @@ namespace CyraTia
                                     }
                                     builder.AppendLine("<br>");
                                 }
-                                else if (str35 == "i")
+                                else if (ftype == "i")
                                 {
                                     if (this.cped[num24].ResolvedEntities.Count > 0)
                                     {
@@ -2040,7 +2039,7 @@ namespace CyraTia
                                     }
                                     builder.AppendLine("<br>");
                                 }
-                                else if (str35 == "n")
+                                else if (ftype == "n")
                                 {
                                     TaxonomyFieldValueCollection values2 = new TaxonomyFieldValueCollection(string.Empty);
                                     values2.PopulateFromLabelGuidPairs(this.tax.Text);
@@ -2058,7 +2057,7 @@ namespace CyraTia
                                     }
                                     builder.AppendLine("<br>");
                                 }
-                                else if (str35 == "x")
+                                else if (ftype == "x")
                                 {
                                     string str43 = this.labels[num24].Replace("[", "<b>").Replace("]", "</b>");
                                     if (str43.StartsWith(">"))
@@ -2067,12 +2066,12 @@ namespace CyraTia
                                     }
                                     builder.AppendLine(str43 + "<br>");
                                 }
-                                else if (str35 == "z")
+                                else if (ftype == "z")
                                 {
                                     string str44 = this.ftexts[num24];
                                     builder.AppendLine(str44 + "<br>");
                                 }
-                                else if (str35 == "s")
+                                else if (ftype == "s")
                                 {
                                     string str45 = this.ftexts[num24];
                                     if (host.userInfoPresent)
@@ -2133,7 +2132,7 @@ namespace CyraTia
                                     }
                                     builder.AppendLine(str45 + "<br>");
                                 }
-                                if (str35 != "x")
+                                if (ftype != "x")
                                 {
                                     builder.Append("</strong>");
                                 }
@@ -2319,7 +2318,7 @@ namespace CyraTia
                     if (subject.Contains("{random}"))
                     {
                         Random rnd = new Random(DateTime.Now.Millisecond);
-                        subject = subject.Replace("{random}", rnd.Next(0x3b9ac9ff).ToString());
+                        subject = subject.Replace("{random}", rnd.Next(999999999).ToString());
                     }
                     if (subject.Contains("{timestamp}"))
                     {
@@ -2493,7 +2492,7 @@ namespace CyraTia
                                                     this.DebugLog = this.DebugLog + "<br>Upload size=" + length;
                                                 }
                                                 num35 += length;
-                                                if ((this.uploadMailFileSizeLimit > 0) && (num35 > (this.uploadMailFileSizeLimit * 0x400)))
+                                                if ((this.uploadMailFileSizeLimit > 0) && (num35 > (this.uploadMailFileSizeLimit * 1024)))
                                                 {
                                                     this.lblMessageSent.Text = "Uploaded File(s) exceed limit of " + this.uploadMailFileSizeLimit + "KB";
                                                     return;
@@ -2656,9 +2655,9 @@ namespace CyraTia
                     bool clearFields = this.redi != "noclear";
                     for (int num39 = 0; num39 < this.fields.Length; num39++)
                     {
-                        string str63 = this.ftypes[num39];
+                        string ftype = this.ftypes[num39];
                         string fieldText = "";
-                        if ((str63 == "t") || (str63 == "m"))
+                        if ((ftype == "t") || (ftype == "m"))
                         {
                             fieldText = this.tbox[num39].Text;
                             if (clearFields)
@@ -2666,15 +2665,15 @@ namespace CyraTia
                                 this.tbox[num39].Text = "";
                             }
                         }
-                        else if (str63 == "v")
+                        else if (ftype == "v")
                         {
                             this.captchaBox.Text = "";
                         }
-                        else if (str63 == "h")
+                        else if (ftype == "h")
                         {
                             fieldText = this.HiddenFields[num39].Value;
                         }
-                        else if (str63 == "y")
+                        else if (ftype == "y")
                         {
                             fieldText = this.richtext[num39].Text;
                             if (clearFields)
@@ -2682,7 +2681,7 @@ namespace CyraTia
                                 this.richtext[num39].Text = "";
                             }
                         }
-                        else if ((str63 == "c") || (str63 == "b"))
+                        else if ((ftype == "c") || (ftype == "b"))
                         {
                             for (int num40 = 0; num40 < this.cbox[num39].Items.Count; num40++)
                             {
@@ -2696,7 +2695,7 @@ namespace CyraTia
                                 }
                             }
                         }
-                        else if (str63 == "r")
+                        else if (ftype == "r")
                         {
                             fieldText = this.radio[num39].SelectedValue;
                             if (clearFields)
@@ -2704,7 +2703,7 @@ namespace CyraTia
                                 this.radio[num39].SelectedIndex = -1;
                             }
                         }
-                        else if (str63 == "p")
+                        else if (ftype == "p")
                         {
                             if (!this.DateControls[num39].IsDateEmpty)
                             {
@@ -2721,7 +2720,7 @@ namespace CyraTia
                                 this.DateControls[num39].ClearSelection();
                             }
                         }
-                        else if (str63 == "d")
+                        else if (ftype == "d")
                         {
                             fieldText = this.drop[num39].SelectedValue;
                             if (clearFields)
@@ -2729,7 +2728,7 @@ namespace CyraTia
                                 this.drop[num39].SelectedIndex = 0;
                             }
                         }
-                        else if (str63 == "l")
+                        else if (ftype == "l")
                         {
                             fieldText = this.lookup[num39].SelectedItem.Text;
                             if (clearFields)
@@ -2737,11 +2736,11 @@ namespace CyraTia
                                 this.lookup[num39].SelectedIndex = 0;
                             }
                         }
-                        else if (str63 == "s")
+                        else if (ftype == "s")
                         {
                             fieldText = this.ftexts[num39];
                         }
-                        else if (str63 == "a")
+                        else if (ftype == "a")
                         {
                             this.peopleEditors[num39].CommaSeparatedAccounts = "";
                         }
@@ -2771,8 +2770,7 @@ namespace CyraTia
                     try
                     {
                         HttpCookie cookie = new HttpCookie(this.cookieName);
-                        NameValueCollection values4 = cookie.Values;
-                        values4["Created"] = DateTime.Now.AddSeconds(5.0).ToString();
+                        cookie.Values["Created"] = DateTime.Now.AddSeconds(5.0).ToString();
                         cookie.Expires = DateTime.Now.AddDays(300.0);
                         HttpContext.Current.Response.Cookies.Add(cookie);
                     }
