@@ -245,23 +245,23 @@ namespace CyraTia
                         lookup[i] = new DropDownList();
                         lookup[i].ID = id;
                         LookupFiller filler = new LookupFiller();
-                        filler.Options2 = new LookupOptions();
-                        filler.Options2.luOptions = ftexts[i].Split(',');
+                        filler.Options = new LookupOptions();
+                        filler.Options.luOptions = ftexts[i].Split(',');
                         filler.Label = new LabelHolder();
                         filler.Label.label = labels[i];
                         filler.Index = new IndexHolder();
                         filler.Index.Index = i;
                         filler.Info = info;
-                        string[] listView = filler.Options2.luOptions[0].Split(':');
+                        string[] listView = filler.Options.luOptions[0].Split(':');
                         filler.listName = listView[0];
                         if (listView.Length > 1)
                         {
                             filler.viewName = listView[1];
                             filler.UseView = 1;
                         }
-                        lookupAlternate[i] = filler.Options2.luOptions.Length > 2 && filler.Options2.luOptions[2] != "";
-                        if (filler.Options2.luOptions.Length > 3)
-                            lookup[i].Items.Add(new ListItem(filler.Options2.luOptions[3], ""));
+                        lookupAlternate[i] = filler.Options.luOptions.Length > 2 && filler.Options.luOptions[2] != "";
+                        if (filler.Options.luOptions.Length > 3)
+                            lookup[i].Items.Add(new ListItem(filler.Options.luOptions[3], ""));
                         try
                         {
                             filler.FillLookup();

@@ -226,7 +226,7 @@ namespace CyraTia
 
         #region lookupValue
         private sealed class LookupFiller {
-            public LookupOptions Options2;
+            public LookupOptions Options;
             public LabelHolder Label;
             public IndexHolder Index;
             public WebPartInfo Info;
@@ -270,41 +270,41 @@ namespace CyraTia
                     if (auslist==null) { return; }
 
                     if (Info.Owner.trace) { Info.Owner.DebugLog+=" ..items found:"+auslist.Count;}
-                    if (Info.Owner.trace) { Info.Owner.DebugLog+="<br>filling combo:"+Options2.luOptions[1];}
+                    if (Info.Owner.trace) { Info.Owner.DebugLog+="<br>filling combo:"+Options.luOptions[1];}
                     int j=0;
                     foreach (SPListItem aus in auslist) {
-                        if (aus[Options2.luOptions[1]]!=null) {
-                            string luOutput=aus[Options2.luOptions[1]].ToString();
+                        if (aus[Options.luOptions[1]]!=null) {
+                            string luOutput=aus[Options.luOptions[1]].ToString();
                             if (Info.Owner.trace) { Info.Owner.DebugLog+="<br>"+luOutput; }
-                            if (aus.Fields[Options2.luOptions[1]].Type==SPFieldType.URL) {
+                            if (aus.Fields[Options.luOptions[1]].Type==SPFieldType.URL) {
                                 int m=luOutput.IndexOf(",");
                                 if (m>=0) {
                                     luOutput=luOutput.Substring(0, m);
                                 }
                             }
-                            else if (aus.Fields[Options2.luOptions[1]].Type==SPFieldType.Calculated) {
+                            else if (aus.Fields[Options.luOptions[1]].Type==SPFieldType.Calculated) {
                                 luOutput=luOutput.Remove(0,luOutput.IndexOf("#")+1);
                             }
                             bool display=true;
                             string rowID=aus.ID.ToString();
-                            Options2.lid=rowID;
+                            Options.lid=rowID;
                             if (Info.Owner.lookupAlternate[Index.Index]) {
                                 display=false;
-                                if (aus[Options2.luOptions[2]]!=null) {
-                                    Options2.lid=aus[Options2.luOptions[2]].ToString();
-                                    if (Options2.lookupDuplicates) {
-                                        Options2.lid="¬"+rowID+"$$"+Options2.lid;
+                                if (aus[Options.luOptions[2]]!=null) {
+                                    Options.lid=aus[Options.luOptions[2]].ToString();
+                                    if (Options.lookupDuplicates) {
+                                        Options.lid="¬"+rowID+"$$"+Options.lid;
                                     }
                                     display=true;
                                 }
                             }
                             if (display) {
-                                Info.Owner.lookup[Index.Index].Items.Add(new System.Web.UI.WebControls.ListItem(luOutput,Options2.lid));
+                                Info.Owner.lookup[Index.Index].Items.Add(new System.Web.UI.WebControls.ListItem(luOutput,Options.lid));
                                 if (Info.Owner.trace)  { Info.Owner.DebugLog+=" ..adding item "+rowID+" to:"+j; }
-                                if (!string.IsNullOrEmpty(Options2.preset)) {
-                                    if (Options2.preset==rowID || Options2.preset==luOutput) {
+                                if (!string.IsNullOrEmpty(Options.preset)) {
+                                    if (Options.preset==rowID || Options.preset==luOutput) {
                                         int spo=j;
-                                        if (Options2.luOptions.Length>3 && !Options2.lookupDuplicates) {
+                                        if (Options.luOptions.Length>3 && !Options.lookupDuplicates) {
                                             spo=j+1;
                                         }
                                         if (Info.Owner.trace) { Info.Owner.DebugLog+=" preset to "+spo; }
