@@ -99,6 +99,12 @@ namespace CyraTia.Tests
             b.Get(host.Page("FieldTemplate", "Who;a;Owner", "TargetList", "Requests", "MessageSent", "Saved {id}"));
             b.Post("btnSendMessage", "ff0", "Dan Brown");
             Assert.Equal("4;#i:0#.w|contoso\\dan", host.Item("Requests", int.Parse(b.Message.Substring("Saved ".Length)))["Owner"]);
+
+            b.Get(host.Page("FieldTemplate", "Subject*;t;Subject¬Text;m;Body", "TargetList", "Discussions/newtopic", "MessageSent", "Saved {id}"));
+            b.Post("btnSendMessage", "ff0", "Coffee machine", "ff1", "It leaks");
+            var topic = host.Item("Discussions", int.Parse(b.Message.Substring("Saved ".Length)));
+            Assert.Equal("Coffee machine", topic["Title"]);
+            Assert.Equal("It leaks", topic["Body"]);
         }
 
         [Fact]

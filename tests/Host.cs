@@ -92,7 +92,7 @@ namespace CyraTia.Tests
                     foreach (Microsoft.SharePoint.SPListItem item in Microsoft.SharePoint.SPContext.Current.Web.Lists[Request[""list""]].Items)
                     {
                         if (item.ID != int.Parse(Request[""id""])) continue;
-                        foreach (string f in new[] { ""Title"", ""Email"", ""Amount"", ""Due"", ""Category"", ""Options"", ""Priority"", ""Department"", ""Owner"", ""Status"", ""Page"", ""Source"", ""Ticket"", ""Author"" })
+                        foreach (string f in new[] { ""Title"", ""Email"", ""Amount"", ""Due"", ""Category"", ""Options"", ""Priority"", ""Department"", ""Owner"", ""Status"", ""Page"", ""Source"", ""Ticket"", ""Author"", ""Body"" })
                         {
                             object v = item.Fields.Contains(f) ? item[f] : null;
                             Response.Write(f + ""="" + (v is DateTime ? ((DateTime)v).ToString(""s"") : v) + ""\n"");
